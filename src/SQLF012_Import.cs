@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
-using Relyon.Framework;
+using Jalsano.Framework;
 
 namespace SeldeNix
 {
@@ -12,9 +12,9 @@ namespace SeldeNix
     using System.Data;
     using System.Data.Common;
     using System.Data.SqlClient;
-    using Relyon.Framework;
-    using Relyon.TDS.BusinessObjects.Users;
-    using Relyon.TDS.BusinessObjects;
+    using Jalsano.Framework;
+    using Jalsano.TDS.BusinessObjects.Users;
+    using Jalsano.TDS.BusinessObjects;
 
     /// <summary>
     /// Database access for the bulk import.
@@ -912,9 +912,9 @@ namespace SeldeNix
         /// <summary>
         /// This reads every company branch, and the result can be null.
         /// </summary>
-        public List<Relyon.TDS.BusinessObjects.Company.CompanyBranch> GetCompanyBranchesDetail()
+        public List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> GetCompanyBranchesDetail()
         {
-            List<Relyon.TDS.BusinessObjects.Company.CompanyBranch> branches = null;
+            List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> branches = null;
 
             DbCommand cmd = new SqlCommand()
             {
@@ -935,20 +935,20 @@ namespace SeldeNix
             return branches;
         }
 
-        protected List<Relyon.TDS.BusinessObjects.Company.CompanyBranch> GetCompanyBranchesFromReader(DbDataReader reader)
+        protected List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> GetCompanyBranchesFromReader(DbDataReader reader)
         {
             //Set the necessary flags and default values
-            List<Relyon.TDS.BusinessObjects.Company.CompanyBranch> branches = null;
+            List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> branches = null;
 
             // A null reader gives null, not an empty list.
             if (reader != null)
             {
-                branches = new List<Relyon.TDS.BusinessObjects.Company.CompanyBranch>();
+                branches = new List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch>();
 
                 //Loop through the reader - until unit details are read from the reader.
                 while (reader.Read())
                 {
-                    Relyon.TDS.BusinessObjects.Company.CompanyBranch branch = new Relyon.TDS.BusinessObjects.Company.CompanyBranch()
+                    Jalsano.TDS.BusinessObjects.Company.CompanyBranch branch = new Jalsano.TDS.BusinessObjects.Company.CompanyBranch()
                     {
                         ID = Convert.ToInt32(reader["BRANCHID"]),
                         Name = reader["BRANCHNAME"].ToString(),

@@ -32,7 +32,7 @@ namespace SeldeNix
             string[] seperator = { "^" };
             returnValue = true;
 
-            List<string> bankCountryCodes = bulkImp.GetAllBankCountryCode();
+            List<CountryCode> bankCountryCodes = bulkImp.GetAllBankCountryCode();
             List<TdsBusinessObjects.TaxSections> sections = bulkImp.GetTaxSections();
             // Form 13 sections are excluded, so the section lookup for deduction rows can only
             // find sections of the other forms.

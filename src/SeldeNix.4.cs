@@ -772,7 +772,7 @@ namespace SeldeNix
             stateCodeDict.TryGetValue(Convert.ToInt32(stateCode), out stateName);
 
 
-            return stateList.Where(item => item.STATE_NAME == stateName).Select(item => new
+            return stateList.Where(item => item.StateName == stateName).Select(item => new
             {
                 StateID = item.StateID
             }).First().StateID;
@@ -966,6 +966,7 @@ namespace SeldeNix
             month = Convert.ToInt32(cmbMonth.SelectedValue);
             selectedMonth = cmbMonth.SelectedValue.ToString();
             selectedFinYear = cmbFinYear.SelectedValue.ToString();
+            FinancialYear = cmbFinYear.Text;
             selectedFileType = rdbTermDeposit.Checked ? "0" : "1"; 
             fileName = Path.GetFileName(sourceFilePath);
 

@@ -1,8 +1,8 @@
 using System;
 using System.Windows.Forms;
 using System.IO;
-using Relyon.Framework;
-using Relyon.TDS.BusinessObjects;
+using Jalsano.Framework;
+using Jalsano.TDS.BusinessObjects;
 using Ionic.Zip;
 using System.Reflection;
 using System.Diagnostics;
