@@ -737,7 +737,7 @@ namespace SeldeNix
                             // unchanged. That is what makes the adapter send it.
                             deductee["NAME"] = entryRow["Name"].ToString();
                             deductee["PAN"] = entryRow["PAN"].ToString();
-                            deductee["PANREFERENCE"] = entryRow["PanRef"].ToString();
+                            deductee["PANREFERENCE"] = entryRow["REFERENCENO"].ToString();
                             deductee["ADDRESS1"] = entryRow["ADDRESS1"].ToString();
                             deductee["ADDRESS2"] = entryRow["ADDRESS2"].ToString();
                             deductee["ADDRESS3"] = entryRow["ADDRESS3"].ToString();
@@ -745,7 +745,7 @@ namespace SeldeNix
                             // The source column CITY is stored in ADDRESS5.
                             deductee["ADDRESS5"] = entryRow["CITY"].ToString();
                             deductee["PINCODE"] = entryRow["PINCODE"].ToString();
-                            deductee["STATEID"] = Convert.ToInt32(entryRow["STATEID"]);
+                            deductee["STATEID"] = Convert.ToInt32(entryRow["STATECODE"]);
                             deductee["DEDUCTEECODE"] = Convert.ToInt32(entryRow["DEDUCTEECODE"]);
                             // Only the first destination row with a matching id is updated. If a
                             // source id appears twice, the later source row's values win.

@@ -897,6 +897,12 @@ namespace SeldeNix
                 {
                     if (!HasError)
                     {
+                        // Each line gets a 1-based row number as an extra last "^" field. That
+                        // field is matched against the error row numbers, so the numbering
+                        // must start again from rowNo = 0 in the same order as the validation
+                        // loop.
+                        rowNo = 0;
+                        allLines = allLines.Select(all => all + "^" + GetRowNo().ToString()).ToArray();
                         // Rows that have any error are dropped before import. Valid rows are
                         // imported even when other rows failed.
                         if (errors.Count > 0)
@@ -914,12 +920,6 @@ namespace SeldeNix
                             {
                                 skipRows.Append("," + rowNumber);
                             }
-                            // Each line gets a 1-based row number as an extra last "^" field. That
-                            // field is matched against the error row numbers, so the numbering
-                            // must start again from rowNo = 0 in the same order as the validation
-                            // loop.
-                            rowNo = 0;
-                            allLines = allLines.Select(all => all + "^" + GetRowNo().ToString()).ToArray();
                             // Matches the appended last field as text against the skip list, which
                             // was built from the same numbers.
                             allLines = allLines.Where(line => !skipRows.ToString().Split(',').Contains(line.Split(seperator, StringSplitOptions.None).Last())).ToArray();

@@ -25,10 +25,10 @@ namespace SeldeNix
             // An empty file counts as success and touches no tables.
             if (allLines.Length == 0)
                 return true;
-            // Fields used by position: 0 branch, 1 reference, 2 name, 3 tax ID, 4-7 address, 8
-            // line serial, 9 payee code, 10 city, 11 state, 12 pin, 13 amount, 14 form, 15 year,
-            // 16 taxable income, 18 payment, 24 mode, 26 tax id, 30 pay indicator. A line with
-            // fewer fields throws IndexOutOfRange and ends up in the catch.
+            // Fields used by position: 0 branch, 1 section (gives the form), 2 name, 3 tax ID,
+            // 4 payee code, 5-8 address, 9 city, 10 state, 11 pin, 12 amount in paise, 27 the row
+            // number HasValidData appends. A line with fewer fields throws IndexOutOfRange and
+            // ends up in the catch.
             string[] seperator = { "^" };
             returnValue = true;
 
@@ -119,24 +119,23 @@ namespace SeldeNix
                                          }).ToList().OrderBy(item => item.BranchCode);
                     var empstartBranch = 0;
                     // Tax IDs not exactly 10 characters become "PANINVALID" here, so matching
-                    // later on uses the replaced value. Convert.ToInt32 throws on a blank serial
-                    // or state field.
+                    // later on uses the replaced value. A blank state field gives state 0.
                     var distincts = (from str in allLines
                                      select new
                                      {
-                                         SlNo = Convert.ToInt32(str.Split(seperator, StringSplitOptions.None)[8]),
+                                         SlNo = Convert.ToInt32(str.Split(seperator, StringSplitOptions.None)[27]),
                                          BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim(),
-                                         ReferenceNo = str.Split(seperator, StringSplitOptions.None)[1].Trim(),
+                                         ReferenceNo = string.Empty,
                                          Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
                                          Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper().Length == 10 ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
-                                         Address1 = str.Split(seperator, StringSplitOptions.None)[4].Trim(),
-                                         Address2 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
-                                         Address3 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
-                                         Address4 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
-                                         City = str.Split(seperator, StringSplitOptions.None)[10].Trim(),
-                                         DeducteeCode = str.Split(seperator, StringSplitOptions.None)[9].Trim(),
-                                         StateCode = Convert.ToInt32(str.Split(seperator, StringSplitOptions.None)[11].Trim()),
-                                         PinCode = str.Split(seperator, StringSplitOptions.None)[12].Trim()
+                                         Address1 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
+                                         Address2 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
+                                         Address3 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
+                                         Address4 = str.Split(seperator, StringSplitOptions.None)[8].Trim(),
+                                         City = str.Split(seperator, StringSplitOptions.None)[9].Trim(),
+                                         DeducteeCode = str.Split(seperator, StringSplitOptions.None)[4].Trim(),
+                                         StateCode = Common.ConvertToInt(str.Split(seperator, StringSplitOptions.None)[10].Trim()),
+                                         PinCode = str.Split(seperator, StringSplitOptions.None)[11].Trim()
                                      }).Distinct().ToList().OrderBy(item => item.BranchCode);
 
                     // For each branch, name and tax ID, the highest line serial picks one line
@@ -247,19 +246,19 @@ namespace SeldeNix
                 var distinctLines = (from str in allLines
                                      select new
                                      {
-                                         SlNo = Convert.ToInt32(str.Split(seperator, StringSplitOptions.None)[8]),
+                                         SlNo = Convert.ToInt32(str.Split(seperator, StringSplitOptions.None)[27]),
                                          BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim(),
-                                         ReferenceNo = str.Split(seperator, StringSplitOptions.None)[1].Trim(),
+                                         ReferenceNo = string.Empty,
                                          Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
                                          Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper().Length == 10 ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
-                                         Address1 = str.Split(seperator, StringSplitOptions.None)[4].Trim(),
-                                         Address2 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
-                                         Address3 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
-                                         Address4 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
-                                         City = str.Split(seperator, StringSplitOptions.None)[10].Trim(),
-                                         DeducteeCode = str.Split(seperator, StringSplitOptions.None)[9].Trim(),
-                                         StateCode = Convert.ToInt32(str.Split(seperator, StringSplitOptions.None)[11].Trim()),
-                                         PinCode = str.Split(seperator, StringSplitOptions.None)[12].Trim()
+                                         Address1 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
+                                         Address2 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
+                                         Address3 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
+                                         Address4 = str.Split(seperator, StringSplitOptions.None)[8].Trim(),
+                                         City = str.Split(seperator, StringSplitOptions.None)[9].Trim(),
+                                         DeducteeCode = str.Split(seperator, StringSplitOptions.None)[4].Trim(),
+                                         StateCode = Common.ConvertToInt(str.Split(seperator, StringSplitOptions.None)[10].Trim()),
+                                         PinCode = str.Split(seperator, StringSplitOptions.None)[11].Trim()
                                      }).Distinct().ToList().OrderBy(item => item.BranchCode);
                 var data = (from DistinctDed in distinctLines
                             group DistinctDed by new
@@ -413,17 +412,17 @@ namespace SeldeNix
                 // Each line joins to its branch and form serial and to the payee ID; a line whose
                 // form is not 2 or 3 produces no row.
                 var deducteedetail = (from all in allLines.OrderBy(line => line.Split(seperator, StringSplitOptions.None)[0].Trim())
-                                      join dedSrno in qry on new { BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim(), FormID = Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[14].Trim()) } equals new { BranchCode = dedSrno.BranchCode, FormID = dedSrno.FormID }
+                                      join dedSrno in qry on new { BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim(), FormID = sectionList.Where(s => s.SectionName.Trim().ToUpper() == all.Split(seperator, StringSplitOptions.None)[1].Trim().ToUpper()).Select(s => s.FormType).FirstOrDefault() } equals new { BranchCode = dedSrno.BranchCode, FormID = dedSrno.FormID }
                                       join deducteId in deducteeIdTable.AsEnumerable() on new
                                       {
                                           Name = all.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
                                           Pan = all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper().Length == 10 ? all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
                                           BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim().ToUpper()
                                       } equals new { Name = deducteId.Field<string>("NAME").Trim().ToUpper(), Pan = deducteId.Field<string>("PAN").Trim().ToUpper(), BranchCode = deducteId.Field<string>("BRANCHCODE").ToUpper() }
-                                      let amount = dedSrno.FormID == 2 ? Convert.ToDouble(all.Split(seperator, StringSplitOptions.None)[13]) : 0
-                                      let payment = dedSrno.FormID == 3 ? Convert.ToDouble(all.Split(seperator, StringSplitOptions.None)[18]) : 0
-                                      let taxableIncome = dedSrno.FormID == 2 ? Convert.ToDouble(all.Split(seperator, StringSplitOptions.None)[16]) : 0
-                                      orderby Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[8])
+                                      let amount = dedSrno.FormID == 2 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
+                                      let payment = dedSrno.FormID == 3 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
+                                      let taxableIncome = dedSrno.FormID == 2 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
+                                      orderby Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[27])
                                       select new
                                       {
                                           SlNo = dedSrno.SerialNo,
@@ -436,9 +435,9 @@ namespace SeldeNix
                                           DedFormId = (dedSrno.FormID == 2 ? 24 : 22),
                                           TaxableIncome = taxableIncome,
                                           ParkedAt = 0,
-                                          PayIndicator = dedSrno.FormID == 2 ? Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[30].Split(',')[0]) : 0,
-                                          TaxId = dedSrno.FormID == 2 ? Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[26]) : 0,
-                                          Mode = dedSrno.FormID == 3 ? Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[24]) : 0,
+                                          PayIndicator = 0,
+                                          TaxId = 0,
+                                          Mode = 0,
                                           gentype = 1,
                                           cndtType = 1,
                                           FlgCmb = 0,
@@ -446,9 +445,9 @@ namespace SeldeNix
                                           InvalidId = 0,
                                           MissingId = 0,
                                           DuplicateId = 0,
-                                          Financialyear = dedSrno.FormID == 2 ? all.Split(seperator, StringSplitOptions.None)[15].Trim() : "",
+                                          Financialyear = dedSrno.FormID == 2 ? selectedFinYear : "",
                                           Section206Imp = sectionList.Where(s => s.SectionId == 703).Select(s => s.SectionId).FirstOrDefault(),
-                                          DeducteeCode = Common.ConvertToInt(all.Split(seperator, StringSplitOptions.None)[9].Trim()),
+                                          DeducteeCode = Common.ConvertToInt(all.Split(seperator, StringSplitOptions.None)[4].Trim()),
                                           IsTaxableIncApp = 0,
                                           FlgRet = 0,
                                           IsRetDone = 0,
