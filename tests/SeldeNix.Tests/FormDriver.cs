@@ -179,6 +179,29 @@ internal static class FormDriver
         return messages;
     }
 
+    /// <summary>A branch with deductors for the four quarters, and users of each kind (password "secret").</summary>
+    public const string Fixture = @"
+insert into companybranch (branchid, branchname, branchcode) values (1, 'MAIN', '1001'), (2, 'NEW', '2002');
+insert into deductor (branchcode, quarter) values ('1001', 1), ('1001', 2), ('1001', 3), ('1001', 4);
+insert into users (userid, username, password, issuperadmin, isactive, branchid) values
+    (1, 'admin', 'c2VjcmV0', true, true, 1), (2, 'clerk', 'c2VjcmV0', false, true, 1), (3, 'former', 'c2VjcmV0', true, false, 1);
+";
+
+    private static readonly string[] GoodLine =
+    {
+        "1001", "194A", "RAVI KUMAR", "ABCPK1234L", "01", "12 MG ROAD", "", "", "", "PUNE", "27", "411001", "1000000",
+        "20170410", "N", "10", "100000", "", "", "", "", "20170410", "", "", "", "", ""
+    };
+
+    /// <summary>A line of the upload file for April 2017 that passes every check, with the given fields changed.</summary>
+    public static string Line(params object[] changes)
+    {
+        var fields = (string[])GoodLine.Clone();
+        for (int i = 0; i < changes.Length; i += 2)
+            fields[(int)changes[i]] = (string)changes[i + 1];
+        return string.Join("^", fields);
+    }
+
     /// <summary>Writes a zip holding one entry per name with the given lines.</summary>
     public static string Zip(string name, params string[] lines)
     {
