@@ -202,13 +202,26 @@ insert into users (userid, username, password, issuperadmin, isactive, branchid)
         return string.Join("^", fields);
     }
 
+    /// <summary>The rows of the error report as "row|column|description".</summary>
+    public static string[] ReportRows()
+    {
+        return System.Xml.Linq.XDocument.Load(Path.Combine(WorkFolder, "Errors.html")).Descendants("tr").Skip(1)
+            .Select(tr => string.Join("|", tr.Elements("td").Select(td => td.Value.Trim()))).ToArray();
+    }
+
     /// <summary>Writes a zip holding one entry per name with the given lines.</summary>
     public static string Zip(string name, params string[] lines)
+    {
+        return Zip(new[] { name }, lines);
+    }
+
+    public static string Zip(string[] names, params string[] lines)
     {
         string path = Path.Combine(Path.GetTempPath(), "seldenix-" + Guid.NewGuid().ToString("N") + ".zip");
         using (var zip = new ZipFile())
         {
-            zip.AddEntry(name, string.Join("\r\n", lines));
+            foreach (string name in names)
+                zip.AddEntry(name, string.Join("\r\n", lines));
             zip.Save(path);
         }
         return path;

@@ -28,6 +28,35 @@ values (1, 1, 1, 'SITA RAM', 'ABCPS5678M', 'OLD ADDRESS', 'PUNE', 27, '411001', 
             Assert.Equal("1001|3|0|10000|4|JOHN SMITH\n1001|2|10000|0|4|RAVI KUMAR\n1001|2|10000|0|4|SITA RAM",
                 Psql("select x.branchcode, x.formid, x.amount, x.payment, x.month, d.name from deductiondetail x join deductee d using (deducteeid) order by d.name"));
             Assert.True(File.Exists(zip));
+            Assert.True(Directory.Exists(WorkFolder));
+        }
+    }
+
+    [Fact]
+    public void ValidLinesAreImportedAndBadOnesSkipped()
+    {
+        string bad = Line(2, "", 3, "ABCPZ9999Z");
+        using (var form = NewForm())
+        {
+            Fill(form, 4, Zip("april", Line(), bad), "admin", "secret");
+            Load(form);
+            Assert.Equal("RAVI KUMAR|10000", Psql("select d.name, x.amount from deductiondetail x join deductee d using (deducteeid)"));
+            Assert.Equal(new[] { bad }, File.ReadAllLines(Path.Combine(WorkFolder, "April.txt")));
+            Assert.Equal(new[] { "2|3|Specify Deductee Name." }, ReportRows());
+            Assert.True(Get<LinkLabel>(form, "lnkSkipped").Visible);
+        }
+    }
+
+    [Fact]
+    public void DataStoredForTheMonthAsksAndNoImportsNothing()
+    {
+        Psql("insert into deductiondetail (branchcode, formid, deducteeid, month) values ('1001', 2, 1, 4)");
+        using (var form = NewForm())
+        {
+            Fill(form, 4, Zip("april", Line()), "admin", "secret");
+            Assert.Equal(new[] { "For selected month, data is found available.\nRecords in given import file will be added to existing data.\nDo ensure same data is not imported again. It will lead to duplication of records." }, Load(form, DialogResult.No));
+            Assert.Equal("1", Psql("select count(*) from deductiondetail"));
+            Assert.Equal("1", Psql("select count(*) from deductee"));
         }
     }
 }
