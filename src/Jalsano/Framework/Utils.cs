@@ -19,7 +19,7 @@ namespace Jalsano.Framework.Utils
             PropertyInfo[] properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (PropertyInfo property in properties)
             {
-                table.Columns.Add(property.Name, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+                table.Columns.Add(property.Name, property.PropertyType);
             }
             foreach (object item in list)
             {
