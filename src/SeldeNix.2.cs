@@ -427,7 +427,7 @@ namespace SeldeNix
                     remarks = row[indexNo].Trim(); // Acting as Paid/Credited Date
                     if (remarks.Length > 0)
                     {
-                        remarks = DateTime.ParseExact(row[indexNo].Trim(), "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                        remarks = TryParseExactFormat(remarks, "yyyyMMdd") ? DateTime.ParseExact(remarks, "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : string.Empty;
                         if (!TryParseExactFormat(remarks, "dd/MM/yyyy"))
                         {
                             errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Paid/Credited date should be in DD/MM/YYYY format"));
@@ -437,12 +437,12 @@ namespace SeldeNix
                         {
                             // Both range checks run, so one date can add two errors: one for the
                             // selected month and one for its quarter.
-                            if (!ValidatePaidDate(Convert.ToDateTime(remarks)))
+                            if (!ValidatePaidDate(DateTime.ParseExact(remarks, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
                             {
                                 errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Paid/Credited date should be with in the selected month of Financial year"));
                                 HasCriticalError = true;
                             }
-                            if (!HasValidCreditedDate(Convert.ToDateTime(remarks)))
+                            if (!HasValidCreditedDate(DateTime.ParseExact(remarks, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
                             {
                                 errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Paid/Credited date should be with in the quarter of the selected month of Financial year"));
                                 HasCriticalError = true;
@@ -724,7 +724,7 @@ namespace SeldeNix
                         {
                             // Converted from yyyyMMdd to dd/MM/yyyy in the same way as the paid
                             // date.
-                            txnDate = DateTime.ParseExact(row[indexNo].Trim(), "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy");
+                            txnDate = TryParseExactFormat(txnDate, "yyyyMMdd") ? DateTime.ParseExact(txnDate, "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : string.Empty;
                             if (!TryParseExactFormat(txnDate, "dd/MM/yyyy"))
                             {
                                 errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Tax Deducted date should be in yyyyMMdd format"));
@@ -732,14 +732,14 @@ namespace SeldeNix
                             }
                             else
                             {
-                                // A date in an earlier quarter is reported first. The future-date
-                                // check runs only when that one passes.
-                                if (!ValidateDeductedDate(Convert.ToDateTime(txnDate)))
+                                // A date outside the selected quarter is reported first. The
+                                // future-date check runs only when that one passes.
+                                if (!ValidateDeductedDate(DateTime.ParseExact(txnDate, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
                                 {
                                     HasCriticalError = true;
                                     errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Specified Tax Deducted date should not be that of previous quarter."));
                                 }
-                                else if (Convert.ToDateTime(txnDate) > DateTime.Now)
+                                else if (DateTime.ParseExact(txnDate, "dd/MM/yyyy", CultureInfo.InvariantCulture) > DateTime.Now)
                                 {
                                     HasCriticalError = true;
                                     errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Tax Deducted date should not be future date"));
@@ -953,9 +953,12 @@ namespace SeldeNix
                                 }
                                 WriteLog("Importing started for " + (counter + 1) + " to " + (counter + maxCount > allLines.Count() ? allLines.Count() : counter + maxCount) + " records of " + allLines.Count());
                             }
-                            WriteLog("Importing successfull for " + allLines.Count() + " records");
-                            _status = "Importing successfull for " + allLines.Count() + " records";
-                            worker.ReportProgress(1);
+                            if (isValid)
+                            {
+                                WriteLog("Importing successfull for " + allLines.Count() + " records");
+                                _status = "Importing successfull for " + allLines.Count() + " records";
+                                worker.ReportProgress(1);
+                            }
                         }
                         else
                         {

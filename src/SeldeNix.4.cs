@@ -337,7 +337,7 @@ namespace SeldeNix
         private bool TryParseExactFormat(string date, string format)
         {
             DateTime dt;
-            return DateTime.TryParse(date, out dt);
+            return DateTime.TryParseExact(date, format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt);
         }
 
         private bool ValidatePaidDate(DateTime date)
@@ -651,7 +651,7 @@ namespace SeldeNix
                 maxEndDate = new DateTime(min + 1, 3, 31);
             }
 
-            if (value >= minStartDate )
+            if (value >= minStartDate && value <= maxEndDate)
 
                 return true;
             else
