@@ -102,7 +102,7 @@ namespace SeldeNix
                         }
                         File.Copy(sourceFilePath, filePath, true);
                     }
-                    if (Path.GetExtension(sourceFilePath).Equals(".zip"))
+                    else if (Path.GetExtension(sourceFilePath).ToUpper() == ".ZIP")
                     {
                         WriteLog("Validating Copying and Unzipping");
 

@@ -201,7 +201,7 @@ namespace SeldeNix
             // 
             // fileDialog
             // 
-            this.fileDialog.Filter = "Zip Files (*.zip)|*.zip";
+            this.fileDialog.Filter = "Zip Files (*.zip)|*.zip|Text Files (*.txt)|*.txt";
             this.fileDialog.FileOk += new System.ComponentModel.CancelEventHandler(this.fileDialog_FileOk);
             // 
             // SeldeNix
