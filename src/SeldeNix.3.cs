@@ -81,7 +81,7 @@ namespace SeldeNix
                                 select new Branch
                                 {
                                     Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                    Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper(),
+                                    Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
                                     BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim()
                                 };
                 // Distinct, Except and Intersect on Branch rely on Branch's own equality; if it
@@ -118,8 +118,8 @@ namespace SeldeNix
                                              BranchCode = l.BranchCode
                                          }).ToList().OrderBy(item => item.BranchCode);
                     var empstartBranch = 0;
-                    // Tax IDs not exactly 10 characters become "PANINVALID" here, so matching
-                    // later on uses the replaced value. A blank state field gives state 0.
+                    // Tax IDs that fail the PAN check become "PANINVALID" here, as they are
+                    // stored, so matching later on uses the replaced value. A blank state field gives state 0.
                     var distincts = (from str in allLines
                                      select new
                                      {
@@ -127,7 +127,7 @@ namespace SeldeNix
                                          BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim(),
                                          ReferenceNo = string.Empty,
                                          Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                         Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper().Length == 10 ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                         Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
                                          Address1 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
                                          Address2 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
                                          Address3 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
@@ -181,14 +181,13 @@ namespace SeldeNix
                     stateList = bulkImp.GetStates();
                     DataTable dtBranchDeductees = bulkImp.GetAllNonEmployeePanReferenceBasedOnBranch(branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr);
 
-                    // Joining on branch code alone with the branch and reference tables repeats
-                    // each payee once per matching row in those tables, and SLNO counts every
-                    // repeat.
+                    // The reference table is cut to one row per branch code, so joining on branch
+                    // code alone gives each payee once.
                     var msgOut = (from remain in empDistBranch
                                   join ded in dtExistingDid.AsEnumerable() on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.ToUpper(), Pan = remain.Pan.ToUpper() } equals new { BranchCode = ded.Field<string>("BranchCode").ToUpper(), Name = ded.Field<string>("NAME").Trim().ToUpper(), Pan = ded.Field<string>("PAN").Trim().ToUpper() }
                                   join dist in finalExistingDedList on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.ToUpper(), Pan = remain.Pan.ToUpper() } equals new { BranchCode = dist.BranchCode.ToUpper(), Name = dist.Name.ToUpper(), Pan = dist.Pan.ToUpper() }
                                   join branchid in branchTable.AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = branchid.Field<string>("BRANCHCODE") }
-                                  join PanRef in dtBranchDeductees.AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = PanRef.Field<string>("BRANCHCODE") }
+                                  join PanRef in dtBranchDeductees.DefaultView.ToTable(true, "BRANCHCODE").AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = PanRef.Field<string>("BRANCHCODE") }
                                   let isValidPan = dist.Pan.Trim() == "PANNOTAVBL" || dist.Pan.Trim() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(dist.Pan.Trim()))
                                   select new
                                   {
@@ -250,7 +249,7 @@ namespace SeldeNix
                                          BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim(),
                                          ReferenceNo = string.Empty,
                                          Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                         Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper().Length == 10 ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                         Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
                                          Address1 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
                                          Address2 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
                                          Address3 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
@@ -305,7 +304,7 @@ namespace SeldeNix
                 var newDedList = (from remain in notmatchedBranch
                                   join dist in finalNotExistingDedList on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.Trim().ToUpper(), Pan = remain.Pan.Trim().ToUpper() } equals new { BranchCode = dist.BranchCode.ToUpper(), Name = dist.Name.Trim().ToUpper(), Pan = dist.Pan.Trim().ToUpper() }
                                   join branchid in branchTable.AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = branchid.Field<string>("BRANCHCODE") }
-                                  join PanRef in dtBranchDeductee.AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = PanRef.Field<string>("BRANCHCODE") }
+                                  join PanRef in dtBranchDeductee.DefaultView.ToTable(true, "BRANCHCODE").AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = PanRef.Field<string>("BRANCHCODE") }
                                   let isValidPan = dist.Pan.Trim() == "PANNOTAVBL" || dist.Pan.Trim() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(dist.Pan.Trim()))
                                   select new
                                   {
@@ -410,22 +409,23 @@ namespace SeldeNix
 
                 #region "DEDUCTIONDETAIL"
                 // Each line joins to its branch and form serial and to the payee ID; a line whose
-                // form is not 2 or 3 produces no row.
+                // form is not 2 or 3 produces no row. Lines are numbered on from the stored serial
+                // of their branch and form, in file order.
                 var deducteedetail = (from all in allLines.OrderBy(line => line.Split(seperator, StringSplitOptions.None)[0].Trim())
                                       join dedSrno in qry on new { BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim(), FormID = sectionList.Where(s => s.SectionName.Trim().ToUpper() == all.Split(seperator, StringSplitOptions.None)[1].Trim().ToUpper()).Select(s => s.FormType).FirstOrDefault() } equals new { BranchCode = dedSrno.BranchCode, FormID = dedSrno.FormID }
                                       join deducteId in deducteeIdTable.AsEnumerable() on new
                                       {
                                           Name = all.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                          Pan = all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper().Length == 10 ? all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                          Pan = all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
                                           BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim().ToUpper()
                                       } equals new { Name = deducteId.Field<string>("NAME").Trim().ToUpper(), Pan = deducteId.Field<string>("PAN").Trim().ToUpper(), BranchCode = deducteId.Field<string>("BRANCHCODE").ToUpper() }
                                       let amount = dedSrno.FormID == 2 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
                                       let payment = dedSrno.FormID == 3 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
                                       let taxableIncome = dedSrno.FormID == 2 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
-                                      orderby Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[27])
+                                      orderby dedSrno.BranchCode, dedSrno.FormID, Convert.ToInt32(all.Split(seperator, StringSplitOptions.None)[27])
                                       select new
                                       {
-                                          SlNo = dedSrno.SerialNo,
+                                          SlNo = GetDedSNo(dedSrno.SerialNo, dedSrno.BranchCode, true, dedSrno.FormID),
                                           SlNoUpdCntr = 1,
                                           DeducteeId = deducteId.Field<int>("DEDUCTEEID"),
                                           BranchCode = dedSrno.BranchCode,
