@@ -104,7 +104,15 @@ namespace SeldeNix
             cmd.CommandTimeout = 600;
             // With CloseConnection, closing the returned reader also closes its connection. A
             // caller that never closes the reader leaves the connection open.
-            dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                cn.Close();
+                throw;
+            }
             return dr;
         }
 
@@ -206,16 +214,18 @@ namespace SeldeNix
                 {
                     // SqlBulkCopy built from a connection string opens its own connection. It does
                     // not use the connection opened above.
-                    bulkCopyForReceipt = new SqlBulkCopy(connectionString, SqlBulkCopyOptions.Default);
-                    // The bulk copy timeout is 900 seconds, which is 15 minutes, longer than the
-                    // 600-second command timeout used elsewhere.
-                    bulkCopyForReceipt.BulkCopyTimeout = 900;
-                    // The name is trimmed and upper-cased, so " tds_import " becomes "TDS_IMPORT".
-                    // The destination table must exist under that name.
-                    bulkCopyForReceipt.DestinationTableName = destTableName.Trim().ToUpper();
-                    // Columns map by position unless mappings are added, so the DataTable column
-                    // order must match the destination table.
-                    bulkCopyForReceipt.WriteToServer(table);
+                    using (bulkCopyForReceipt = new SqlBulkCopy(connectionString, SqlBulkCopyOptions.Default))
+                    {
+                        // The bulk copy timeout is 900 seconds, which is 15 minutes, longer than the
+                        // 600-second command timeout used elsewhere.
+                        bulkCopyForReceipt.BulkCopyTimeout = 900;
+                        // The name is trimmed and upper-cased, so " tds_import " becomes "TDS_IMPORT".
+                        // The destination table must exist under that name.
+                        bulkCopyForReceipt.DestinationTableName = destTableName.Trim().ToUpper();
+                        // Columns map by position unless mappings are added, so the DataTable column
+                        // order must match the destination table.
+                        bulkCopyForReceipt.WriteToServer(table);
+                    }
                     table = null; dtblReader = null; bulkCopyForReceipt = null;
                 }
                 // Success is only set after WriteToServer returns. A failure in the copy throws to
@@ -256,14 +266,20 @@ namespace SeldeNix
             SqlParameter[] param = { new SqlParameter("@USERID", userID), new SqlParameter("@USERNAME", userName) };
             cmd.Parameters.AddRange(param);
             DbDataReader reader = GetDataReader(cmd);
-            // Only the first row is read. With no row, the caller gets a default-constructed User
-            // rather than null.
-            if (reader != null && reader.Read())
-                user = GetUserDetailFromReader(reader);
-            if (reader != null)
+            try
             {
-                reader.Close();
-                reader.Dispose();
+                // Only the first row is read. With no row, the caller gets a default-constructed
+                // User rather than null.
+                if (reader != null && reader.Read())
+                    user = GetUserDetailFromReader(reader);
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader.Dispose();
+                }
             }
             cmd.Dispose();
             return user;
@@ -839,14 +855,13 @@ namespace SeldeNix
             //Loop through the reader - until unit details are read from the reader.
             while (reader.Read())
             {
-                // Convert.ToInt32 throws on a DBNull PARENTBRANCHID here.
-                // GetCompanyBranchesFromReader maps the same column to -1 instead.
+                // A DBNull PARENTBRANCHID maps to -1, as in GetCompanyBranchesFromReader.
                 branchList.Add(new UserBranch
                 {
                     BranchID = Convert.ToInt32(reader["BRANCHID"]),
                     BranchName = Convert.ToString(reader["BRANCHNAME"]),
                     BranchCode = Convert.ToString(reader["BRANCHCODE"]),
-                    ParentBranchID = Convert.ToInt32(reader["PARENTBRANCHID"]),
+                    ParentBranchID = (reader["PARENTBRANCHID"] != DBNull.Value) ? Convert.ToInt32(reader["PARENTBRANCHID"]) : -1,
                     IsZonalOffice = Convert.ToBoolean(reader["ISZORO"]),
                 });
             }
