@@ -76,7 +76,10 @@ public class CheckTests
             Line(18, "1000"),
             Line(1, "195", 14, "Y", 22, "4", 24, "US"),
             Line(14, "Y", 22, "2", 25, "X123"),
-            Line(1, "195"));
+            Line(1, "195"),
+            Line(13, "20170431"),
+            Line(21, "20170431"),
+            Line(21, "20170710"));
         Assert.Equal(new[]
         {
             "1|2|Section should be either 194A/195.",
@@ -89,7 +92,10 @@ public class CheckTests
             "8|19|Surcharge Amount specified,So Surcharge rate should be specified.",
             "9|23|Non-Deduction Reason specified is applicable only for section 194A",
             "10|26|Specify valid UIN",
-            "11|25|For Section 195 Bank Country Code is mandatory."
+            "11|25|For Section 195 Bank Country Code is mandatory.",
+            "12|14|Paid/Credited date should be in DD/MM/YYYY format",
+            "13|22|Tax Deducted date should be in yyyyMMdd format",
+            "14|22|Specified Tax Deducted date should not be that of previous quarter."
         }, Run(zip, "No records imported"));
     }
 
@@ -108,7 +114,7 @@ public class CheckTests
     [Theory]
     [InlineData(".zip", "april,may", "Invalid Zip File")]
     [InlineData(".zip", "april.txt", "Invalid Zip File")]
-    [InlineData(".txt", "april", "Select only Zip File")]
+    [InlineData(".csv", "april", "Select only Zip File")]
     public void UploadRefusesOtherThanAZipOfOneFileWithoutExtension(string extension, string entries, string message)
     {
         string zip = Zip(entries.Split(','), Line());
@@ -118,6 +124,24 @@ public class CheckTests
             Fill(form, 4, zip + extension, "admin", "secret");
             Assert.Equal(new[] { message }, Load(form));
             Assert.True(File.Exists(zip + extension));
+        }
+    }
+
+    [Theory]
+    [InlineData(".ZIP")]
+    [InlineData(".txt")]
+    public void UploadTakesAnUpperCaseZipAndATextFile(string extension)
+    {
+        string file = Path.Combine(Path.GetTempPath(), "seldenix-" + System.Guid.NewGuid().ToString("N") + extension);
+        if (extension == ".txt")
+            File.WriteAllText(file, Line());
+        else
+            File.Move(Zip("april", Line()), file);
+        using (var form = NewForm())
+        {
+            Fill(form, 4, file, "admin", "secret");
+            Assert.Equal(new[] { "Data Imported Successfully" }, Load(form));
+            Assert.Equal("1", Psql("select count(*) from deductiondetail"));
         }
     }
 }

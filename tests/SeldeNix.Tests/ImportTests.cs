@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -18,17 +19,36 @@ values (1, 1, 1, 'SITA RAM', 'ABCPS5678M', 'OLD ADDRESS', 'PUNE', 27, '411001', 
     {
         using (var form = NewForm())
         {
-            string zip = Zip("april", Line(), Line(1, "195", 2, "JOHN SMITH", 3, "ABCPJ4321K", 4, "02", 24, "US"), Line(2, "SITA RAM", 3, "ABCPS5678M", 5, "NEW ADDRESS"));
+            string zip = Zip("april", Line(), Line(1, "195", 2, "JOHN SMITH", 3, "ABCPJ4321K", 4, "02", 24, "US"), Line(2, "SITA RAM", 3, "ABCPS5678M", 5, "NEW ADDRESS"), Line(2, "MOHAN LAL", 3, ""), Line(2, "HARI DAS", 3, "ABCDE12345"));
             Fill(form, 4, zip, "admin", "secret");
             Assert.Equal(new[] { "Data Imported Successfully" }, Load(form));
             Assert.Equal("Data Imported Successfully", Get<Label>(form, "lblStatus").Text);
-            Assert.Equal("JOHN SMITH|02\nRAVI KUMAR|01\nSITA RAM|01", Psql("select name, deducteecode from deductee order by name"));
+            Assert.Equal("HARI DAS|PANINVALID|01\nJOHN SMITH|ABCPJ4321K|02\nMOHAN LAL|PANINVALID|01\nRAVI KUMAR|ABCPK1234L|01\nSITA RAM|ABCPS5678M|01", Psql("select name, pan, deducteecode from deductee order by name"));
             Assert.Equal("NEW ADDRESS", Psql("select address1 from deductee where name = 'SITA RAM'"));
-            Assert.Equal("2", Psql("select count(*) from nonemployee n join deductee d using (deducteeid) where d.name <> 'SITA RAM'"));
-            Assert.Equal("1001|3|0|10000|4|JOHN SMITH\n1001|2|10000|0|4|RAVI KUMAR\n1001|2|10000|0|4|SITA RAM",
-                Psql("select x.branchcode, x.formid, x.amount, x.payment, x.month, d.name from deductiondetail x join deductee d using (deducteeid) order by d.name"));
+            Assert.Equal("4", Psql("select count(*) from nonemployee n join deductee d using (deducteeid) where d.name <> 'SITA RAM'"));
+            Assert.Equal("1001|2|4|10000|0|4|HARI DAS\n1001|3|1|0|10000|4|JOHN SMITH\n1001|2|3|10000|0|4|MOHAN LAL\n1001|2|1|10000|0|4|RAVI KUMAR\n1001|2|2|10000|0|4|SITA RAM",
+                Psql("select x.branchcode, x.formid, x.slno, x.amount, x.payment, x.month, d.name from deductiondetail x join deductee d using (deducteeid) order by d.name"));
             Assert.True(File.Exists(zip));
             Assert.True(Directory.Exists(WorkFolder));
+        }
+    }
+
+    [Fact]
+    public void LoadImportsUnderAMonthFirstCulture()
+    {
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
+        try
+        {
+            using (var form = NewForm())
+            {
+                Fill(form, 4, Zip("april", Line()), "admin", "secret");
+                Assert.Equal(new[] { "Data Imported Successfully" }, Load(form));
+                Assert.Equal("1", Psql("select count(*) from deductiondetail"));
+            }
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
     }
 
