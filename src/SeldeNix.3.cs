@@ -119,7 +119,8 @@ namespace SeldeNix
                                          }).ToList().OrderBy(item => item.BranchCode);
                     var empstartBranch = 0;
                     // Tax IDs that fail the PAN check become "PANINVALID" here, as they are
-                    // stored, so matching later on uses the replaced value. A blank state field gives state 0.
+                    // stored, so matching later on uses the replaced value. A blank state field
+                    // gives state 0.
                     var distincts = (from str in allLines
                                      select new
                                      {
