@@ -90,7 +90,7 @@ create table states (
 );
 
 -- Bulk-copied tables. SqlBulkCopy maps columns by position, so the columns follow the
--- order of the DataTables the import builds (SeldeNix.3.cs); do not reorder them.
+-- order of the DataTables the import builds (SeldeNix.Import.cs); do not reorder them.
 
 create table deductee (
     slno           integer,
