@@ -1,10 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Data.Common;
-using System.Data.SqlClient;
-using Jalsano.Framework;
-
 namespace SeldeNix
 {
     using System;
@@ -15,6 +8,7 @@ namespace SeldeNix
     using Jalsano.Framework;
     using Jalsano.TDS.BusinessObjects.Users;
     using Jalsano.TDS.BusinessObjects;
+    using Jalsano.TDS.BusinessObjects.Company;
 
     /// <summary>
     /// Database access for the bulk import.
@@ -207,37 +201,27 @@ namespace SeldeNix
             {
                 con.ConnectionString = connectionString;
                 con.Open();
-                SqlBulkCopy bulkCopyForReceipt = null;
-                DataTableReader dtblReader = null;
                 // An empty table skips the copy entirely, yet the method still returns true.
                 if (table.Rows.Count > 0)
                 {
                     // SqlBulkCopy built from a connection string opens its own connection. It does
                     // not use the connection opened above.
-                    using (bulkCopyForReceipt = new SqlBulkCopy(connectionString, SqlBulkCopyOptions.Default))
+                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connectionString, SqlBulkCopyOptions.Default))
                     {
                         // The bulk copy timeout is 900 seconds, which is 15 minutes, longer than the
                         // 600-second command timeout used elsewhere.
-                        bulkCopyForReceipt.BulkCopyTimeout = 900;
+                        bulkCopy.BulkCopyTimeout = 900;
                         // The name is trimmed and upper-cased, so " tds_import " becomes "TDS_IMPORT".
                         // The destination table must exist under that name.
-                        bulkCopyForReceipt.DestinationTableName = destTableName.Trim().ToUpper();
+                        bulkCopy.DestinationTableName = destTableName.Trim().ToUpper();
                         // Columns map by position unless mappings are added, so the DataTable column
                         // order must match the destination table.
-                        bulkCopyForReceipt.WriteToServer(table);
+                        bulkCopy.WriteToServer(table);
                     }
-                    table = null; dtblReader = null; bulkCopyForReceipt = null;
                 }
                 // Success is only set after WriteToServer returns. A failure in the copy throws to
                 // the caller instead of returning false.
                 success = true;
-
-                if (dtblReader != null)
-                    dtblReader = null;
-                if (bulkCopyForReceipt != null)
-                    bulkCopyForReceipt = null;
-                if (con != null)
-                    con.Dispose(); 
             }
             return success;
         }
@@ -905,8 +889,8 @@ namespace SeldeNix
         /// To get the deduction count of all branches
         /// </summary>
         /// <param name="branchCodes">string - branchcodes seperared by ','</param>
-        /// <param name="quarter">int type - quarter</param>
-        public DataTable GetDeductionCount(string branchCodes, int quarter)
+        /// <param name="month">int type - month</param>
+        public DataTable GetDeductionCount(string branchCodes, int month)
         {
             DbCommand cmd = new SqlCommand()
             {
@@ -914,7 +898,7 @@ namespace SeldeNix
                 CommandText = "USP_TDS_GetDeductionsCountF007"
             };
             cmd.Parameters.Add(new SqlParameter("@BRANCHCODES", branchCodes));
-            cmd.Parameters.Add(new SqlParameter("@QUARTER", quarter));
+            cmd.Parameters.Add(new SqlParameter("@QUARTER", month));
             DataSet ds = GetDataSet(cmd);
             return ds.Tables[0];
         }
@@ -927,9 +911,9 @@ namespace SeldeNix
         /// <summary>
         /// This reads every company branch, and the result can be null.
         /// </summary>
-        public List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> GetCompanyBranchesDetail()
+        public List<CompanyBranch> GetCompanyBranchesDetail()
         {
-            List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> branches = null;
+            List<CompanyBranch> branches = null;
 
             DbCommand cmd = new SqlCommand()
             {
@@ -950,20 +934,20 @@ namespace SeldeNix
             return branches;
         }
 
-        protected List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> GetCompanyBranchesFromReader(DbDataReader reader)
+        protected List<CompanyBranch> GetCompanyBranchesFromReader(DbDataReader reader)
         {
             //Set the necessary flags and default values
-            List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch> branches = null;
+            List<CompanyBranch> branches = null;
 
             // A null reader gives null, not an empty list.
             if (reader != null)
             {
-                branches = new List<Jalsano.TDS.BusinessObjects.Company.CompanyBranch>();
+                branches = new List<CompanyBranch>();
 
                 //Loop through the reader - until unit details are read from the reader.
                 while (reader.Read())
                 {
-                    Jalsano.TDS.BusinessObjects.Company.CompanyBranch branch = new Jalsano.TDS.BusinessObjects.Company.CompanyBranch()
+                    CompanyBranch branch = new CompanyBranch()
                     {
                         ID = Convert.ToInt32(reader["BRANCHID"]),
                         Name = reader["BRANCHNAME"].ToString(),
