@@ -27,7 +27,7 @@ namespace SeldeNix
         /// <param name="filePath"></param>
         private bool HasValidData(string filePath)
         {
-            // Doubles as the 1-based line counter that the LINQ projection into nonBranchTable
+            // Doubles as the 1-based line counter that the LINQ projection into lineBranches
             // increments; it is not reset afterwards.
             int count = 1;
             double taxAmount = 0,
@@ -38,13 +38,13 @@ namespace SeldeNix
                    cessRate = 0;
             double parsedValue;
             bool isValid = true;
-            string countryCode = "";
+            string branchCodes = "";
             var errors = new List<ErrorList>();
             string[] seperator = { "^" };
             // This flag is reused for every line: set by any failing column check, then cleared
             // once the line has been moved to errorLines.
             HasCriticalError = false;
-            List<CountryCode> dtBankCountryCode;
+            List<CountryCode> bankCountryCodes;
             IEnumerable<Branch> missingBranchIds = null;
 
             // Starts at 1 and is bumped once per rejected line, so it stays one above the number
@@ -57,7 +57,7 @@ namespace SeldeNix
             var errorLines = new List<string>();
             // All lookup data is loaded once before any line is read, so every line is checked
             // against the same snapshot.
-            dtBankCountryCode = bulkImp.GetAllBankCountryCode();
+            bankCountryCodes = bulkImp.GetAllBankCountryCode();
             branchTable = bulkImp.BranchTable();
             branches = bulkImp.GetCompanyBranchesDetail();
             List<TaxSections> taxSections = bulkImp.GetTaxSections();
@@ -88,17 +88,17 @@ namespace SeldeNix
             // Every line gets a 1-based line number here, matching the lineNo + 1 numbering used
             // for per-line errors. Column 3 equal to "13" marks FORM13; any other value counts as
             // FORM26.
-            var nonBranchTable = allLines.Select(line => new
-                                                         {
-                                                             LineNo = count++,
-                                                             BranchCode = line.Split(seperator, StringSplitOptions.None)[0],
-                                                             FormID = line.Split(seperator, StringSplitOptions.None)[3] == "13" ? (int) FormType.FORM13 : (int) FormType.FORM26
-                                                         }).ToList();
+            var lineBranches = allLines.Select(line => new
+                                                       {
+                                                           LineNo = count++,
+                                                           BranchCode = line.Split(seperator, StringSplitOptions.None)[0],
+                                                           FormID = line.Split(seperator, StringSplitOptions.None)[3] == "13" ? (int) FormType.FORM13 : (int) FormType.FORM26
+                                                       }).ToList();
             if (missingBranchIds.Count() > 0)
             {
                 // Only the first line that uses each unknown branch is reported, so a bad branch
                 // on many lines gives one error, not one per line.
-                var missingBranch = (from b in nonBranchTable
+                var missingBranch = (from b in lineBranches
                                      join c in missingBranchIds on b.BranchCode
                                          equals c.BranchCode
                                      group b by new
@@ -116,7 +116,7 @@ namespace SeldeNix
                     HasError = true;
                     // Sets HasError rather than HasCriticalError, which skips the whole per-line
                     // validation and import below.
-                    errors.Add(CreateError(row.RowNo, 1.ToString(CultureInfo.InvariantCulture), "Branch Code (" + row.BranchCode + ") doesn't exists."));
+                    errors.Add(CreateError(row.RowNo, "1", "Branch Code (" + row.BranchCode + ") doesn't exists."));
                 }
                 missingBranch = null;
             }
@@ -126,14 +126,14 @@ namespace SeldeNix
             {
                 foreach (var row in uploadedBranch)
                 {
-                    countryCode += "," + row.BranchCode;
+                    branchCodes += "," + row.BranchCode;
                 }
                 // Drops the leading comma the loop added, e.g. ",B01,B02" becomes "B01,B02".
-                countryCode = countryCode.Substring(1);
+                branchCodes = branchCodes.Substring(1);
                 // Deductor details are fetched for the chosen quarter, and every branch that
                 // matches one of the returned codes is reported with its first line number.
-                var deductorCodes = bulkImp.BranchDeductorList(countryCode.StartsWith(",") ? countryCode.Remove(0, 1) : countryCode, (short) _quarter);
-                var missingDeductorCode = (from branch in nonBranchTable
+                var deductorCodes = bulkImp.BranchDeductorList(branchCodes.StartsWith(",") ? branchCodes.Remove(0, 1) : branchCodes, (short) _quarter);
+                var missingDeductorCode = (from branch in lineBranches
                                            join code in deductorCodes on branch.BranchCode
                                                equals code.ToString()
                                            group branch by new
@@ -158,31 +158,31 @@ namespace SeldeNix
             // stored for the selected month with the same branch and form.
             if (errors.Count == 0)
             {
-                DataTable deductionCount = bulkImp.GetDeductionCount(countryCode, Convert.ToInt32(selectedMonth));
-                var nonDeductors = (from branch in nonBranchTable
-                                    join code in deductionCount.AsEnumerable() on new
-                                                                                   {
-                                                                                       Key = branch.BranchCode,
-                                                                                       Key1 = branch.FormID
-                                                                                   }
-                                        equals new
-                                               {
-                                                   Key = code.Field<string>("BRANCHCODE"),
-                                                   Key1 = code.Field<int>("FORMID")
-                                               }
-                                    select new
-                                           {
-                                               LineCount = branch.LineNo,
-                                               branch.BranchCode
-                                           }).ToList();
+                DataTable deductionCount = bulkImp.GetDeductionCount(branchCodes, Convert.ToInt32(selectedMonth));
+                var linesWithStoredData = (from branch in lineBranches
+                                           join code in deductionCount.AsEnumerable() on new
+                                                                                          {
+                                                                                              BranchCode = branch.BranchCode,
+                                                                                              FormID = branch.FormID
+                                                                                          }
+                                               equals new
+                                                      {
+                                                          BranchCode = code.Field<string>("BRANCHCODE"),
+                                                          FormID = code.Field<int>("FORMID")
+                                                      }
+                                           select new
+                                                  {
+                                                      branch.LineNo,
+                                                      branch.BranchCode
+                                                  }).ToList();
 
                 // The user is asked once per run at most: the loop breaks after the first matching
                 // line that has no error of its own.
-                foreach (var nonDeductor in nonDeductors)
+                foreach (var line in linesWithStoredData)
                 {
-                    if (nonDeductors.Count() > 0)
+                    if (linesWithStoredData.Count() > 0)
                     {
-                        if (!errors.Exists(error => error.RowNo == nonDeductor.LineCount))
+                        if (!errors.Exists(error => error.RowNo == line.LineNo))
                         {
                             if (MessageBox.Show("For selected month, data is found available.\nRecords in given import file will be added to existing data.\nDo ensure same data is not imported again. It will lead to duplication of records.", "Confirm!!", MessageBoxButtons.YesNo) == DialogResult.No)
                             {
@@ -194,8 +194,8 @@ namespace SeldeNix
                         }
                     }
                 }
-                nonBranchTable = null;
-                nonDeductors = null;
+                lineBranches = null;
+                linesWithStoredData = null;
             }
             WriteLog("Before Entering Validation loop");
             // Per-line checks and import run only when the file-level branch and deductor checks
@@ -221,9 +221,9 @@ namespace SeldeNix
                     cessAmt = 0;
                     #region #ColValidation
 
-                    string chequeDD, pan, deducteeCode, name, address1,
-                           address2, address3, address4, city, stateCd, remarks,
-                           grossAmt, accNo, hasDeduction, itRateText, taxAmountText,
+                    string uin, pan, deducteeCode, name, address1,
+                           address2, address3, address4, city, stateCd, paidDate,
+                           grossAmt, certificateNo, hasDeduction, itRateText, taxAmountText,
                            surChargeRateText, surChargeAmtText, cessRateText, cessAmtText,
                            txnDate, dedReason, bankCountryCode;
                     //////////////////////// Section
@@ -424,11 +424,11 @@ namespace SeldeNix
                     indexNo++;
 
                     //////////////////////// Payment Date Validation
-                    remarks = row[indexNo].Trim(); // Acting as Paid/Credited Date
-                    if (remarks.Length > 0)
+                    paidDate = row[indexNo].Trim();
+                    if (paidDate.Length > 0)
                     {
-                        remarks = TryParseExactFormat(remarks, "yyyyMMdd") ? DateTime.ParseExact(remarks, "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : string.Empty;
-                        if (!TryParseExactFormat(remarks, "dd/MM/yyyy"))
+                        paidDate = TryParseExactFormat(paidDate, "yyyyMMdd") ? DateTime.ParseExact(paidDate, "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : string.Empty;
+                        if (!TryParseExactFormat(paidDate, "dd/MM/yyyy"))
                         {
                             errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Paid/Credited date should be in DD/MM/YYYY format"));
                             HasCriticalError = true;
@@ -437,12 +437,12 @@ namespace SeldeNix
                         {
                             // Both range checks run, so one date can add two errors: one for the
                             // selected month and one for its quarter.
-                            if (!ValidatePaidDate(DateTime.ParseExact(remarks, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
+                            if (!ValidatePaidDate(DateTime.ParseExact(paidDate, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
                             {
                                 errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Paid/Credited date should be with in the selected month of Financial year"));
                                 HasCriticalError = true;
                             }
-                            if (!HasValidCreditedDate(DateTime.ParseExact(remarks, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
+                            if (!HasValidCreditedDate(DateTime.ParseExact(paidDate, "dd/MM/yyyy", CultureInfo.InvariantCulture)))
                             {
                                 errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Paid/Credited date should be with in the quarter of the selected month of Financial year"));
                                 HasCriticalError = true;
@@ -791,14 +791,14 @@ namespace SeldeNix
                     }
 
                     //////////////////////// Certificate No Validation
-                    accNo = row[indexNo].Trim().ToUpper();
+                    certificateNo = row[indexNo].Trim().ToUpper();
                     // Lines with non-deduction reason 2 skip the certificate check; they need a
                     // UIN instead.
-                    if (accNo.Length > 0 && dedReason != "2")
+                    if (certificateNo.Length > 0 && dedReason != "2")
                     {
                         // ValidateCertificateNo returns the error text, or an empty string when
                         // the number passes.
-                        var valCertiNo = ValidateCertificateNo(accNo).Trim();
+                        var valCertiNo = ValidateCertificateNo(certificateNo).Trim();
                         if (valCertiNo.Length > 0)
                         {
                             errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), valCertiNo));
@@ -813,13 +813,13 @@ namespace SeldeNix
                     // leave the field empty.
                     if (Common.ConvertToInt(selectedFinYear) > 2012)
                     {
-                        if (bankCountryCode.ToString().Trim().Length > 0)
+                        if (bankCountryCode.Trim().Length > 0)
                         {
                             // Only formId 3 sections need the code and check it against the bank
                             // country code list. For other sections the field is not checked.
                             if (formId == 3)
                             {
-                                int itemIndex = dtBankCountryCode.FindIndex(c => c.BankCountryCode.Trim().ToUpper() == bankCountryCode.ToUpper().Trim());
+                                int itemIndex = bankCountryCodes.FindIndex(c => c.BankCountryCode.Trim().ToUpper() == bankCountryCode.ToUpper().Trim());
                                 if (itemIndex == -1)
                                 {
                                     errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Specified Country Code not mapped to NSDL Country Code."));
@@ -847,26 +847,26 @@ namespace SeldeNix
                     indexNo++;
 
                     //////////////////////// UIN Validation
-                    chequeDD = row[indexNo].Trim().ToUpper();
+                    uin = row[indexNo].Trim().ToUpper();
                     // With reason 2 the UIN must be ten characters: G or H followed by nine
                     // digits, e.g. "G123456789".
                     if (dedReason == "2")
                     {
-                        if (!(chequeDD.Length == 10))
+                        if (!(uin.Length == 10))
                         {
                             HasCriticalError = true;
                             errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Specify valid UIN"));
                         }
                         else
                         {
-                            if (chequeDD.Substring(0, 1) != "G" && chequeDD.Substring(0, 1) != "H")
+                            if (uin.Substring(0, 1) != "G" && uin.Substring(0, 1) != "H")
                             {
                                 HasCriticalError = true;
                                 errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Specify valid UIN"));
                             }
                             else
                             {
-                                if (!Regex.IsMatch(chequeDD.Substring(1), "^([0-9]{9})$"))
+                                if (!Regex.IsMatch(uin.Substring(1), "^([0-9]{9})$"))
                                 {
                                     HasCriticalError = true;
                                     errors.Add(CreateError(lineNo + 1, (indexNo + 1).ToString(), "Specify valid UIN"));
