@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Windows.Forms;
 using Jalsano.TDS.BusinessObjects;
-using TdsBusinessObjects = Jalsano.TDS.BusinessObjects;
 using Jalsano.Framework;
 using Ionic.Zip;
 
@@ -30,15 +29,14 @@ namespace SeldeNix
             // number HasValidData appends. A line with fewer fields throws IndexOutOfRange and
             // ends up in the catch.
             string[] seperator = { "^" };
-            returnValue = true;
 
             List<CountryCode> bankCountryCodes = bulkImp.GetAllBankCountryCode();
-            List<TdsBusinessObjects.TaxSections> sections = bulkImp.GetTaxSections();
+            List<TaxSections> sections = bulkImp.GetTaxSections();
             // Form 13 sections are excluded, so the section lookup for deduction rows can only
             // find sections of the other forms.
             var sectionList =
             (from tax in sections
-             where tax.FormType != Jalsano.Framework.FormType.FORM13
+             where tax.FormType != FormType.FORM13
              select new { SectionId = tax.SectionId, SectionName = tax.SectionName, FormType = (int)tax.FormType }).ToList();
 
             try
@@ -184,29 +182,29 @@ namespace SeldeNix
 
                     // The reference table is cut to one row per branch code, so joining on branch
                     // code alone gives each payee once.
-                    var msgOut = (from remain in empDistBranch
-                                  join ded in dtExistingDid.AsEnumerable() on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.ToUpper(), Pan = remain.Pan.ToUpper() } equals new { BranchCode = ded.Field<string>("BranchCode").ToUpper(), Name = ded.Field<string>("NAME").Trim().ToUpper(), Pan = ded.Field<string>("PAN").Trim().ToUpper() }
-                                  join dist in finalExistingDedList on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.ToUpper(), Pan = remain.Pan.ToUpper() } equals new { BranchCode = dist.BranchCode.ToUpper(), Name = dist.Name.ToUpper(), Pan = dist.Pan.ToUpper() }
-                                  join branchid in branchTable.AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = branchid.Field<string>("BRANCHCODE") }
-                                  join PanRef in dtBranchDeductees.DefaultView.ToTable(true, "BRANCHCODE").AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = PanRef.Field<string>("BRANCHCODE") }
-                                  let isValidPan = dist.Pan.Trim() == "PANNOTAVBL" || dist.Pan.Trim() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(dist.Pan.Trim()))
-                                  select new
-                                  {
-                                      SLNO = ++empstartBranch,
-                                      DEDUCTEEID = ded.Field<int>("DEDUCTEEID"),
-                                      NAME = dist.Name,
-                                      PAN = isValidPan ? dist.Pan.Trim() : "PANINVALID",
-                                      ADDRESS1 = dist.Address1,
-                                      ADDRESS2 = dist.Address2,
-                                      ADDRESS3 = dist.Address3,
-                                      ADDRESS4 = dist.Address4,
-                                      CITY = dist.City,
-                                      REFERENCENO = dist.ReferenceNo,
-                                      STATECODE = dist.StateCode,
-                                      PINCODE = dist.PinCode,
-                                      BRANCHCODE = dist.BranchCode,
-                                      DEDUCTEECODE = dist.DedcteeCode
-                                  }).ToList();
+                    var existingDedList = (from remain in empDistBranch
+                                           join ded in dtExistingDid.AsEnumerable() on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.ToUpper(), Pan = remain.Pan.ToUpper() } equals new { BranchCode = ded.Field<string>("BranchCode").ToUpper(), Name = ded.Field<string>("NAME").Trim().ToUpper(), Pan = ded.Field<string>("PAN").Trim().ToUpper() }
+                                           join dist in finalExistingDedList on new { BranchCode = remain.BranchCode.ToUpper(), Name = remain.Name.ToUpper(), Pan = remain.Pan.ToUpper() } equals new { BranchCode = dist.BranchCode.ToUpper(), Name = dist.Name.ToUpper(), Pan = dist.Pan.ToUpper() }
+                                           join branchid in branchTable.AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = branchid.Field<string>("BRANCHCODE") }
+                                           join PanRef in dtBranchDeductees.DefaultView.ToTable(true, "BRANCHCODE").AsEnumerable() on new { BranchCode = remain.BranchCode } equals new { BranchCode = PanRef.Field<string>("BRANCHCODE") }
+                                           let isValidPan = dist.Pan.Trim() == "PANNOTAVBL" || dist.Pan.Trim() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(dist.Pan.Trim()))
+                                           select new
+                                           {
+                                               SLNO = ++empstartBranch,
+                                               DEDUCTEEID = ded.Field<int>("DEDUCTEEID"),
+                                               NAME = dist.Name,
+                                               PAN = isValidPan ? dist.Pan.Trim() : "PANINVALID",
+                                               ADDRESS1 = dist.Address1,
+                                               ADDRESS2 = dist.Address2,
+                                               ADDRESS3 = dist.Address3,
+                                               ADDRESS4 = dist.Address4,
+                                               CITY = dist.City,
+                                               REFERENCENO = dist.ReferenceNo,
+                                               STATECODE = dist.StateCode,
+                                               PINCODE = dist.PinCode,
+                                               BRANCHCODE = dist.BranchCode,
+                                               DEDUCTEECODE = dist.DedcteeCode
+                                           }).ToList();
                     // These fields are reset before every bulk step; this suggests helpers such as
                     // GetSerialNo keep running state in them between rows.
                     spanReference = 0;
@@ -216,14 +214,14 @@ namespace SeldeNix
                     dedsNoBranchCode = "0";
                     dedformid = 0;
                     bsrcode = "";
-                    var ErrnoBranchCode = string.Join(",", ((from item in msgOut select item.NAME).Distinct()).ToArray());
-                    var ErrSalaryTDSNo = string.Join(",", ((from item in msgOut select item.PAN).Distinct()).ToArray());
+                    var deducteeNames = string.Join(",", ((from item in existingDedList select item.NAME).Distinct()).ToArray());
+                    var deducteePans = string.Join(",", ((from item in existingDedList select item.PAN).Distinct()).ToArray());
                     var inclauseBranchcode = branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr;
-                    DataTable dtrevisedDed = bulkImp.GetExistingDeducteesBasedonNamePan(inclauseBranchcode, ErrnoBranchCode, ErrSalaryTDSNo);
-                    #region BranchCode
+                    DataTable dtrevisedDed = bulkImp.GetExistingDeducteesBasedonNamePan(inclauseBranchcode, deducteeNames, deducteePans);
+                    #region Existing deductees
                     // A failed update returns false at once, so the insert passes below are
                     // skipped.
-                    DataTable nullDedDetail = ToNullDataTable(msgOut);
+                    DataTable nullDedDetail = ToNullDataTable(existingDedList);
                     if (!bulkImp.UpdateExistingDeducteesF007(nullDedDetail, dtrevisedDed))
                     {
                         returnValue = false;
@@ -344,39 +342,39 @@ namespace SeldeNix
                 DataTable deducteeWithID = bulkImp.GetDeducteeIDBasedonNamePanAndbranch(branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr, panconcatstr.EndsWith(",") ? panconcatstr.Remove(panconcatstr.Length - 1) : panconcatstr, false);
                 DataTable dtExistingSerialNo = bulkImp.SerialNoTable(branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr);
 
-                var someSerialno = (from li in Remainbranch.OrderBy(item => item.BranchCode)
-                                    join dedID in deducteeWithID.AsEnumerable() on new
-                                    {
-                                        BranchCode = li.BranchCode.ToUpper(),
-                                        Name = li.Name.Trim().ToUpper(),
-                                        Pan = (li.Pan.Trim().ToUpper() == "PANNOTAVBL" || li.Pan.Trim().ToUpper() == "PANAPPLIED") ? li.Pan.Trim().ToUpper() : string.IsNullOrEmpty(ValidatePAN(li.Pan.Trim().ToUpper())) ? li.Pan.Trim().ToUpper() : "PANINVALID"
-                                    } equals new { BranchCode = dedID.Field<string>("BRANCHCODE").ToUpper(), Name = dedID.Field<string>("NAME").Trim().ToUpper(), Pan = dedID.Field<string>("PAN").Trim().ToUpper() }
-                                    join srno in dtExistingSerialNo.AsEnumerable() on new { BRANCHCODE = dedID.Field<string>("BRANCHCODE") } equals new { BRANCHCODE = srno.Field<string>("BRANCHCODE") }
-                                    join dedCode in finalNotExistingDedList on new { BranchCode = li.BranchCode.ToUpper(), Name = li.Name.Trim().ToUpper(), Pan = li.Pan.Trim().ToUpper() } equals new { BranchCode = dedCode.BranchCode, Name = dedCode.Name, Pan = dedCode.Pan }
-                                    let isValidPan = dedCode.Pan.Trim() == "PANNOTAVBL" || dedCode.Pan.Trim() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(dedCode.Pan.Trim()))
-                                    select new
-                                    {
-                                        // GetSerialNo is called once per row, in branch order,
-                                        // starting from the serial stored for that branch; the
-                                        // output depends on that order.
-                                        SERNO = GetSerialNo(srno.Field<string>("BRANCHCODE"), srno.Field<int>("SERIALNO")),
-                                        SlNoUpdCntr = 1,
-                                        DEDUCTEEID = dedID.Field<int>("DEDUCTEEID"),
-                                        DEDCODE = Common.ConvertToInt(dedCode.DedcteeCode),
-                                        DEDTYPEID = 1,
-                                        LOCATIONACCESS = 1,
-                                        BRANCHCODE = 0
-                                    }).ToList();
+                var nonEmployeeList = (from li in Remainbranch.OrderBy(item => item.BranchCode)
+                                       join dedID in deducteeWithID.AsEnumerable() on new
+                                       {
+                                           BranchCode = li.BranchCode.ToUpper(),
+                                           Name = li.Name.Trim().ToUpper(),
+                                           Pan = (li.Pan.Trim().ToUpper() == "PANNOTAVBL" || li.Pan.Trim().ToUpper() == "PANAPPLIED") ? li.Pan.Trim().ToUpper() : string.IsNullOrEmpty(ValidatePAN(li.Pan.Trim().ToUpper())) ? li.Pan.Trim().ToUpper() : "PANINVALID"
+                                       } equals new { BranchCode = dedID.Field<string>("BRANCHCODE").ToUpper(), Name = dedID.Field<string>("NAME").Trim().ToUpper(), Pan = dedID.Field<string>("PAN").Trim().ToUpper() }
+                                       join srno in dtExistingSerialNo.AsEnumerable() on new { BRANCHCODE = dedID.Field<string>("BRANCHCODE") } equals new { BRANCHCODE = srno.Field<string>("BRANCHCODE") }
+                                       join dedCode in finalNotExistingDedList on new { BranchCode = li.BranchCode.ToUpper(), Name = li.Name.Trim().ToUpper(), Pan = li.Pan.Trim().ToUpper() } equals new { BranchCode = dedCode.BranchCode, Name = dedCode.Name, Pan = dedCode.Pan }
+                                       let isValidPan = dedCode.Pan.Trim() == "PANNOTAVBL" || dedCode.Pan.Trim() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(dedCode.Pan.Trim()))
+                                       select new
+                                       {
+                                           // GetSerialNo is called once per row, in branch order,
+                                           // starting from the serial stored for that branch; the
+                                           // output depends on that order.
+                                           SERNO = GetSerialNo(srno.Field<string>("BRANCHCODE"), srno.Field<int>("SERIALNO")),
+                                           SlNoUpdCntr = 1,
+                                           DEDUCTEEID = dedID.Field<int>("DEDUCTEEID"),
+                                           DEDCODE = Common.ConvertToInt(dedCode.DedcteeCode),
+                                           DEDTYPEID = 1,
+                                           LOCATIONACCESS = 1,
+                                           BRANCHCODE = 0
+                                       }).ToList();
                 deducteeWithID = null;
                 dtExistingSerialNo = null;
 
-                if (!SQLF012_Import.BulkInsert(ToNullDataTable(someSerialno), "NONEMPLOYEE")) returnValue = false;
+                if (!SQLF012_Import.BulkInsert(ToNullDataTable(nonEmployeeList), "NONEMPLOYEE")) returnValue = false;
 
-                someSerialno = null;
+                nonEmployeeList = null;
 
                 string inclauseBranches = branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr;
                 List<Branch> BranchList = new List<Branch>();
-                DataTable dynSlNo = bulkImp.GetTextFilesDeductionSerialNo(branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr, _quarter);
+                DataTable dedSerialNoTable = bulkImp.GetTextFilesDeductionSerialNo(branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr, _quarter);
 
                 // Adds one entry per branch for each of forms 2 and 3, so the left join gives
                 // every pair a starting serial, 0 when none is stored. For example, branch "B1"
@@ -387,7 +385,7 @@ namespace SeldeNix
                     {
                         BranchList.Add(new Branch
                         {
-                            BranchCode = branch.ToString(),
+                            BranchCode = branch,
                             FormID = i,
                             SerialNo = 0
                         });
@@ -395,15 +393,15 @@ namespace SeldeNix
                 }
                 // Group join with DefaultIfEmpty is a left outer join; ur is null when no stored
                 // serial exists.
-                var qry = (from br in BranchList
-                           join ui in dynSlNo.AsEnumerable() on new { Code = br.BranchCode, Form = br.FormID } equals new { Code = ui.Field<string>("BRANCHCODE"), Form = ui.Field<int>("FORMID") } into g
-                           from ur in g.DefaultIfEmpty()
-                           select new
-                           {
-                               BranchCode = br.BranchCode,
-                               FormID = br.FormID,
-                               SerialNo = ur == null ? 0 : ur.Field<int>("SERIALNO")
-                           }).ToList();
+                var branchFormSerials = (from br in BranchList
+                                         join ui in dedSerialNoTable.AsEnumerable() on new { Code = br.BranchCode, Form = br.FormID } equals new { Code = ui.Field<string>("BRANCHCODE"), Form = ui.Field<int>("FORMID") } into g
+                                         from ur in g.DefaultIfEmpty()
+                                         select new
+                                         {
+                                             BranchCode = br.BranchCode,
+                                             FormID = br.FormID,
+                                             SerialNo = ur == null ? 0 : ur.Field<int>("SERIALNO")
+                                         }).ToList();
 
                 DataTable deducteeIdTable = bulkImp.GetDeducteeIDBasedonNamePanAndbranch(branchconcatstr.EndsWith(",") ? branchconcatstr.Remove(branchconcatstr.Length - 1) : branchconcatstr, panconcatstr.EndsWith(",") ? panconcatstr.Remove(panconcatstr.Length - 1) : panconcatstr, false);
                 panconcatstr = null;
@@ -413,7 +411,7 @@ namespace SeldeNix
                 // form is not 2 or 3 produces no row. Lines are numbered on from the stored serial
                 // of their branch and form, in file order.
                 var deducteedetail = (from all in allLines.OrderBy(line => line.Split(seperator, StringSplitOptions.None)[0].Trim())
-                                      join dedSrno in qry on new { BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim(), FormID = sectionList.Where(s => s.SectionName.Trim().ToUpper() == all.Split(seperator, StringSplitOptions.None)[1].Trim().ToUpper()).Select(s => s.FormType).FirstOrDefault() } equals new { BranchCode = dedSrno.BranchCode, FormID = dedSrno.FormID }
+                                      join dedSrno in branchFormSerials on new { BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim(), FormID = sectionList.Where(s => s.SectionName.Trim().ToUpper() == all.Split(seperator, StringSplitOptions.None)[1].Trim().ToUpper()).Select(s => s.FormType).FirstOrDefault() } equals new { BranchCode = dedSrno.BranchCode, FormID = dedSrno.FormID }
                                       join deducteId in deducteeIdTable.AsEnumerable() on new
                                       {
                                           Name = all.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
@@ -465,7 +463,7 @@ namespace SeldeNix
 
                 deducteedetail = null;
                 deducteeIdTable = null;
-                dynSlNo = null;
+                dedSerialNoTable = null;
                 allLines = null;
                 #endregion
             }
@@ -473,7 +471,7 @@ namespace SeldeNix
             {
                 // Any exception, including a bad field count or format, is only shown in a message
                 // box; rows already inserted stay in place.
-                MessageBox.Show(ex.Message.ToString(), "Bulk Import", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(ex.Message, "Bulk Import", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 returnValue = false;
             }
             return returnValue;
