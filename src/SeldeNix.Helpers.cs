@@ -60,18 +60,18 @@ namespace SeldeNix
             DefaultSettings defSetting = bulkImp.GetDefaultSettings();
             if (defSetting != null)
             {
-                switch ((int)quarter)
+                switch (quarter)
                 {
-                    case 1:
+                    case Quarter.Q1:
                         if (defSetting.LockQ1) hasQuarterLocked = true;
                         break;
-                    case 2:
+                    case Quarter.Q2:
                         if (defSetting.LockQ2) hasQuarterLocked = true;
                         break;
-                    case 3:
+                    case Quarter.Q3:
                         if (defSetting.LockQ3) hasQuarterLocked = true;
                         break;
-                    case 4:
+                    case Quarter.Q4:
                         if (defSetting.LockQ4) hasQuarterLocked = true;
                         break;
                 }
@@ -97,7 +97,7 @@ namespace SeldeNix
             WriteLog("After Reading All Lines From File");
             if (allLines.Length < 1)
             {
-                System.Windows.Forms.MessageBox.Show("No Record(s) available to Import");
+                MessageBox.Show("No Record(s) available to Import");
                 hasValidStruct = false;
                 return;
             }
@@ -119,7 +119,7 @@ namespace SeldeNix
                     if (allLines[row].Length == 0)
                     {
                         hasValidStruct = false;
-                        System.Windows.Forms.MessageBox.Show("Blank row not accepted check line No. " + (row + 1));
+                        MessageBox.Show("Blank row not accepted check line No. " + (row + 1));
                         return;
                     }
 
@@ -182,12 +182,12 @@ namespace SeldeNix
             string message = string.Empty;
             string fourthChar = string.Empty;
 
-            string mailtoAdmin = "PAN entered is not correct.\n";
+            string messageHeading = "PAN entered is not correct.\n";
 
             if (pan.Trim().Length != 10)
-                return mailtoAdmin + "PAN should be of 10 characters.";
+                return messageHeading + "PAN should be of 10 characters.";
             else if (pan.Contains(' '))
-                return mailtoAdmin + "PAN should not contain blank space(s).";
+                return messageHeading + "PAN should not contain blank space(s).";
            
             Regex check = new Regex("[A-Za-z]{5}\\d{4}[A-Za-z]{1}");
             if (!check.IsMatch(pan))
@@ -221,7 +221,7 @@ namespace SeldeNix
             }
 
             if (!string.IsNullOrEmpty(message))
-                message = mailtoAdmin + message;
+                message = messageHeading + message;
             return message;
         }
 
@@ -232,12 +232,12 @@ namespace SeldeNix
 
             if (nonded == "Y")
             {
-                string mailtoAdmin = "PAN entered is not correct.\n";
+                string messageHeading = "PAN entered is not correct.\n";
 
                 if (pan.Trim().Length != 10)
-                    return mailtoAdmin + "PAN should be of 10 characters.";
+                    return messageHeading + "PAN should be of 10 characters.";
                 if (pan.Contains(' '))
-                    return mailtoAdmin + "PAN should not contain blank space(s).";
+                    return messageHeading + "PAN should not contain blank space(s).";
 
                 Regex check = new Regex("[A-Za-z]{5}\\d{4}[A-Za-z]{1}");
                 if (!check.IsMatch(pan))
@@ -271,7 +271,7 @@ namespace SeldeNix
                 }
 
                 if (!string.IsNullOrEmpty(message))
-                    message = mailtoAdmin + message;
+                    message = messageHeading + message;
 
             }
             return message;
@@ -280,15 +280,13 @@ namespace SeldeNix
 
         private bool ValidateAlphaNumeric(string valueToCheck)
         {
-            bool isAlphaNumeric = true;
-
             //Skip records having ^ in name/address
             if (valueToCheck.Contains('^'))
             {
                 return false;
             }
 
-            return isAlphaNumeric;
+            return true;
         }
 
         private bool ValidateStateCode(int code)
@@ -311,14 +309,13 @@ namespace SeldeNix
         private string ValidateCertificateNo(string certNo)
         {
             string message = string.Empty;
-            string fourthChar = string.Empty;
 
-            string mailtoAdmin = "Non Deduction Certificate No. entered is not correct.\n";
+            string messageHeading = "Non Deduction Certificate No. entered is not correct.\n";
 
             if (certNo.Trim().Length != 10)
-                return mailtoAdmin + "Non Deduction Certificate No. should be of 10 characters.";
+                return messageHeading + "Non Deduction Certificate No. should be of 10 characters.";
             else if (certNo.Contains(' '))
-                return mailtoAdmin + "Non Deduction Certificate No. should not contain blank space(s).";
+                return messageHeading + "Non Deduction Certificate No. should not contain blank space(s).";
 
             Regex check = new Regex("\\d{4}[A-Za-z]{2}\\d{3}[A-Za-z]{1}");
             if (!check.IsMatch(certNo))
@@ -326,10 +323,8 @@ namespace SeldeNix
                 message = "Check for First 4 characters to be numbers, characters in position from 5 and 6 should be alphabets, characters in position from 7 and 9 should be numbers and 10th character should be alphabet";
             }
 
-            fourthChar = certNo.Substring(3, 1);
-
             if (!string.IsNullOrEmpty(message))
-                message = mailtoAdmin + message;
+                message = messageHeading + message;
 
             return message;
         }
@@ -343,69 +338,69 @@ namespace SeldeNix
         private bool ValidatePaidDate(DateTime date)
         {
             bool result = true;
-            int min = Convert.ToInt32(selectedFinYear);
+            int startYear = Convert.ToInt32(selectedFinYear);
             switch (Convert.ToInt32(selectedMonth))
             {
                 case 4:
-                    DateTime dFA = new DateTime(min, 4, 1);
-                    DateTime dLA = new DateTime(min, 4, 30);
-                    result = date >= dFA && date <= dLA;
+                    DateTime aprilStart = new DateTime(startYear, 4, 1);
+                    DateTime aprilEnd = new DateTime(startYear, 4, 30);
+                    result = date >= aprilStart && date <= aprilEnd;
                     break;
                 case 5:
-                    DateTime dFA1 = new DateTime(min, 5, 1);
-                    DateTime dLA1 = new DateTime(min, 5, 31);
-                    result = date >= dFA1 && date <= dLA1;
+                    DateTime mayStart = new DateTime(startYear, 5, 1);
+                    DateTime mayEnd = new DateTime(startYear, 5, 31);
+                    result = date >= mayStart && date <= mayEnd;
                     break;
                 case 6:
-                    DateTime dFA2 = new DateTime(min, 6, 1);
-                    DateTime dLA2 = new DateTime(min, 6, 30);
-                    result = date >= dFA2 && date <= dLA2;
+                    DateTime juneStart = new DateTime(startYear, 6, 1);
+                    DateTime juneEnd = new DateTime(startYear, 6, 30);
+                    result = date >= juneStart && date <= juneEnd;
                     break;
                 case 7:
-                    DateTime dFA3 = new DateTime(min, 7, 1);
-                    DateTime dLA3 = new DateTime(min, 7, 31);
-                    result = date >= dFA3 && date <= dLA3;
+                    DateTime julyStart = new DateTime(startYear, 7, 1);
+                    DateTime julyEnd = new DateTime(startYear, 7, 31);
+                    result = date >= julyStart && date <= julyEnd;
                     break;
 
                 case 8:
-                    DateTime dFA4 = new DateTime(min, 8, 1);
-                    DateTime dLA4 = new DateTime(min, 8, 31);
-                    result = date >= dFA4 && date <= dLA4;
+                    DateTime augustStart = new DateTime(startYear, 8, 1);
+                    DateTime augustEnd = new DateTime(startYear, 8, 31);
+                    result = date >= augustStart && date <= augustEnd;
                     break;
                 case 9:
-                    DateTime dFA5 = new DateTime(min, 9, 1);
-                    DateTime dLA5 = new DateTime(min, 9, 30);
-                    result = date >= dFA5 && date <= dLA5;
+                    DateTime septemberStart = new DateTime(startYear, 9, 1);
+                    DateTime septemberEnd = new DateTime(startYear, 9, 30);
+                    result = date >= septemberStart && date <= septemberEnd;
                     break;
                 case 10:
-                    DateTime dFA6 = new DateTime(min, 10, 1);
-                    DateTime dLA6 = new DateTime(min, 10, 31);
-                    result = date >= dFA6 && date <= dLA6;
+                    DateTime octoberStart = new DateTime(startYear, 10, 1);
+                    DateTime octoberEnd = new DateTime(startYear, 10, 31);
+                    result = date >= octoberStart && date <= octoberEnd;
                     break;
                 case 11:
-                    DateTime dFA7 = new DateTime(min, 11, 1);
-                    DateTime dLA7 = new DateTime(min, 11, 30);
-                    result = date >= dFA7 && date <= dLA7;
+                    DateTime novemberStart = new DateTime(startYear, 11, 1);
+                    DateTime novemberEnd = new DateTime(startYear, 11, 30);
+                    result = date >= novemberStart && date <= novemberEnd;
                     break;
                 case 12:
-                    DateTime dFA8 = new DateTime(min, 12, 1);
-                    DateTime dLA8 = new DateTime(min, 12, 31);
-                    result = date >= dFA8 && date <= dLA8;
+                    DateTime decemberStart = new DateTime(startYear, 12, 1);
+                    DateTime decemberEnd = new DateTime(startYear, 12, 31);
+                    result = date >= decemberStart && date <= decemberEnd;
                     break;
                 case 1:
-                    DateTime dFA9 = new DateTime(min + 1, 1, 1);
-                    DateTime dLA9 = new DateTime(min + 1, 1, 31);
-                    result = date >= dFA9 && date <= dLA9;
+                    DateTime januaryStart = new DateTime(startYear + 1, 1, 1);
+                    DateTime januaryEnd = new DateTime(startYear + 1, 1, 31);
+                    result = date >= januaryStart && date <= januaryEnd;
                     break;
                 case 2:
-                    DateTime dFA10 = new DateTime(min + 1, 2, 1);
-                    DateTime dLA10 = new DateTime(min + 1, 2, DateTime.IsLeapYear(min + 1) ? 29 : 28);
-                    result = date >= dFA10 && date <= dLA10;
+                    DateTime februaryStart = new DateTime(startYear + 1, 2, 1);
+                    DateTime februaryEnd = new DateTime(startYear + 1, 2, DateTime.IsLeapYear(startYear + 1) ? 29 : 28);
+                    result = date >= februaryStart && date <= februaryEnd;
                     break;
                 case 3:
-                    DateTime dFA1011 = new DateTime(min + 1, 3, 1);
-                    DateTime dLA1011 = new DateTime(min + 1, 3, 31);
-                    result = date >= dFA1011 && date <= dLA1011;
+                    DateTime marchStart = new DateTime(startYear + 1, 3, 1);
+                    DateTime marchEnd = new DateTime(startYear + 1, 3, 31);
+                    result = date >= marchStart && date <= marchEnd;
                     break;
             }
 
@@ -416,28 +411,28 @@ namespace SeldeNix
         private bool HasValidCreditedDate(DateTime value)
         {
             DateTime minStartDate,maxEndDate;
-            int min = Convert.ToInt32(selectedFinYear);
+            int startYear = Convert.ToInt32(selectedFinYear);
             switch (_quarter)
             {
                 case 1:
-                    minStartDate = new DateTime(min, 4, 1);
-                    maxEndDate = new DateTime(min, 6, 30);
+                    minStartDate = new DateTime(startYear, 4, 1);
+                    maxEndDate = new DateTime(startYear, 6, 30);
                     break;
                 case 2:
-                    minStartDate = new DateTime(min, 7, 1);
-                    maxEndDate = new DateTime(min, 9, 30);
+                    minStartDate = new DateTime(startYear, 7, 1);
+                    maxEndDate = new DateTime(startYear, 9, 30);
                     break;
                 case 3:
-                    minStartDate = new DateTime(min, 10, 1);
-                    maxEndDate = new DateTime(min, 12, 31);
+                    minStartDate = new DateTime(startYear, 10, 1);
+                    maxEndDate = new DateTime(startYear, 12, 31);
                     break;
                 case 4:
-                    minStartDate = new DateTime(min + 1, 1, 1);
-                    maxEndDate = new DateTime(min + 1, 3, 31);
+                    minStartDate = new DateTime(startYear + 1, 1, 1);
+                    maxEndDate = new DateTime(startYear + 1, 3, 31);
                     break;
                 default:
-                    minStartDate = new DateTime(min, 4, 1);
-                    maxEndDate = new DateTime(min, 6, 30);
+                    minStartDate = new DateTime(startYear, 4, 1);
+                    maxEndDate = new DateTime(startYear, 6, 30);
                     break;
 
             }
@@ -459,34 +454,33 @@ namespace SeldeNix
             errorTable.TableName = "Errors";
             errorDataSet.Tables.Add(errorTable);
 
-            GenerateErrorFile1(errorDataSet, filepath);
+            WriteErrorFiles(errorDataSet, filepath);
             return false;
         }
 
-        private void GenerateErrorFile1(DataSet errorset, string filepath)
+        private void WriteErrorFiles(DataSet errorset, string filepath)
         {
 
-            DirectoryInfo importdir = Directory.GetParent(filepath);
-            string importfile = importdir.FullName;
+            string importFolder = Directory.GetParent(filepath).FullName;
 
 
             errorset.DataSetName = "DocumentElement";
-            errorset.WriteXml(importfile + "\\Errors.xml");
+            errorset.WriteXml(importFolder + "\\Errors.xml");
 
 
-            string executepath = Directory.GetParent(Directory.GetParent(Application.StartupPath).FullName).FullName;
-            string xslpath = executepath + "\\Customization\\F011_1_ErrorList.xsl";
+            string rootPath = Directory.GetParent(Directory.GetParent(Application.StartupPath).FullName).FullName;
+            string xslpath = rootPath + "\\Customization\\F011_1_ErrorList.xsl";
 
 
             if (File.Exists(xslpath))
             {
-                if (File.Exists(importfile + "\\Errors.xml"))
+                if (File.Exists(importFolder + "\\Errors.xml"))
                 {
 
-                    using (XmlWriter htmlresult = XmlWriter.Create(importfile + "\\Errors.html"))
+                    using (XmlWriter htmlresult = XmlWriter.Create(importFolder + "\\Errors.html"))
                     {
 
-                        if (File.Exists(importfile + "\\Errors.html"))
+                        if (File.Exists(importFolder + "\\Errors.html"))
                         {
 
                             XslCompiledTransform xslct = new XslCompiledTransform();
@@ -494,8 +488,8 @@ namespace SeldeNix
                             xsltSetting.EnableScript = true;
                             xslct.Load(xslpath, xsltSetting, null);
 
-                            XPathDocument xpathxls = new XPathDocument(importfile + "\\Errors.xml");
-                            xslct.Transform(xpathxls, htmlresult);
+                            XPathDocument errorXml = new XPathDocument(importFolder + "\\Errors.xml");
+                            xslct.Transform(errorXml, htmlresult);
 
                         }
 
@@ -549,20 +543,16 @@ namespace SeldeNix
                 {
                     using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile))
                     {
-                        int i = zip.Entries.Count;
-                        if (i == 1)
+                        if (zip.Entries.Count == 1)
                         {
                             zip.ExtractAll(outputFolder, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                             result = "sucess";
-                        }
-                        else
-                        {
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show(e.Message.ToString(), "Bulk Import", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show(e.Message, "Bulk Import", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     result = e.ToString();
                 }
                 finally
@@ -584,19 +574,17 @@ namespace SeldeNix
                 using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(zipPathAndFile))
                 {
 
-                    int i = zip.Entries.Count;
-                    if (i == 1)
+                    if (zip.Entries.Count == 1)
                     {
                         string zippedFileName = zip.Entries.ElementAt(0).FileName;
 
-                        string[] zpfn = zippedFileName.Split(new Char[] { '.' });
-                        int count = zpfn.Length;
+                        string[] nameParts = zippedFileName.Split(new Char[] { '.' });
 
-                        fileName = zpfn[0].ToString();
+                        fileName = nameParts[0];
 
                         _fileName = fileName.Split(new Char[] { '/' })[0];
 
-                        if (count > 1)
+                        if (nameParts.Length > 1)
                         {
                             success = false;
                         }
@@ -612,7 +600,7 @@ namespace SeldeNix
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString(), "Bulk Import", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show(e.Message, "Bulk Import", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 
             }
 
@@ -622,33 +610,27 @@ namespace SeldeNix
         private bool ValidateDeductedDate(DateTime value)
         {
             DateTime minStartDate,maxEndDate;
-            int min = Convert.ToInt32(selectedFinYear);
-            DateTime financialYearStartDate = new DateTime(min, 4, 1);
-            DateTime financialYearEndDate = new DateTime(min + 1, 3, 31);
-
-
-
-            DateTime currentdate = System.DateTime.Now;
+            int startYear = Convert.ToInt32(selectedFinYear);
 
             if (GetQuarter(selectedMonth) == 1)
             {
-                minStartDate = new DateTime(min, 4, 1);
-                maxEndDate = new DateTime(min, 6, 30);
+                minStartDate = new DateTime(startYear, 4, 1);
+                maxEndDate = new DateTime(startYear, 6, 30);
             }
             else if(GetQuarter(selectedMonth) == 2)
             {
-                minStartDate = new DateTime(min, 7, 1);
-                maxEndDate = new DateTime(min, 9, 30);
+                minStartDate = new DateTime(startYear, 7, 1);
+                maxEndDate = new DateTime(startYear, 9, 30);
             }
             else if(GetQuarter(selectedMonth) == 3)
             {
-                minStartDate = new DateTime(min, 10, 1);
-                maxEndDate = new DateTime(min, 12, 31);
+                minStartDate = new DateTime(startYear, 10, 1);
+                maxEndDate = new DateTime(startYear, 12, 31);
             }
             else
             {
-                minStartDate = new DateTime(min + 1, 1, 1);
-                maxEndDate = new DateTime(min + 1, 3, 31);
+                minStartDate = new DateTime(startYear + 1, 1, 1);
+                maxEndDate = new DateTime(startYear + 1, 3, 31);
             }
 
             if (value >= minStartDate && value <= maxEndDate)
@@ -842,7 +824,6 @@ namespace SeldeNix
         {
             bool hasSkipRow = true;
             string[] rowToSkip = skipRows.Split(',');
-            IEnumerable<string> distinctRowToSkip = rowToSkip.Distinct();
             foreach (string eachRow in rowToSkip)
             {
                 if (eachRow == row)
@@ -869,8 +850,8 @@ namespace SeldeNix
 
         private void LoadMonth()
         {
-            DataTable classType = GetDataFromEnum(typeof(Month));
-            cmbMonth.DataSource = classType;
+            DataTable months = GetDataFromEnum(typeof(Month));
+            cmbMonth.DataSource = months;
             cmbMonth.DisplayMember = "text";
             cmbMonth.ValueMember = "value";
             cmbMonth.SelectedIndex = 0;
@@ -979,7 +960,6 @@ namespace SeldeNix
         private void btnUpload_Click(object sender, EventArgs e)
         {
             fileDialog.ShowDialog();
-            string text = selectedMonth;
         }
 
         private void fileDialog_FileOk(object sender, CancelEventArgs e)
