@@ -57,16 +57,13 @@ namespace SeldeNix
                 return;
             }
 
-            bool bIsValidStructure;
-            var month = selectedMonth;
+            bool isValidStructure;
             string commonPath = string.Empty;
             branchFolder = string.Empty;
             // Create and Copy to branch folder
-            int FinYear = Convert.ToInt32(selectedFinYear); //getting the selected financial year.
             // Goes two levels above the startup folder. For example, a startup path of
             // C:\App\bin\Release gives C:\App as the common root.
-            DirectoryInfo d = Directory.GetParent(Directory.GetParent(Application.StartupPath).FullName);
-            commonPath = d.FullName;
+            commonPath = Directory.GetParent(Directory.GetParent(Application.StartupPath).FullName).FullName;
            
 
             // Builds the chain UserFiles\<FinancialYear>\1\FENNORIXImport one level at a time,
@@ -115,17 +112,17 @@ namespace SeldeNix
                         File.Copy(sourceFilePath, filePath, true); //copying the imported file in UserFiles folder
 
                         //Validating the zip file.
-                        string zipFile = string.Empty;
+                        string unzippedFileName = string.Empty;
                         // Extracts into the same working folder. An empty return is treated as an
-                        // invalid archive, and zipFile supplies the extracted file's name, which
-                        // becomes the path validated from here on.
-                        string unZipValid = UnZipFiles(branchFolder + @"\" + fileName, branchFolder + @"\", "", false, out zipFile);
+                        // invalid archive, and unzippedFileName supplies the extracted file's name,
+                        // which becomes the path validated from here on.
+                        string unZipValid = UnZipFiles(branchFolder + @"\" + fileName, branchFolder + @"\", "", false, out unzippedFileName);
                         if (unZipValid == string.Empty)
                         {
                             MessageBox.Show("Invalid Zip File");
                             return;
                         }
-                        filePath = branchFolder + @"\" + zipFile;
+                        filePath = branchFolder + @"\" + unzippedFileName;
                         WriteLog("After Validating Copying and Unzipping");
 
                     }
@@ -143,12 +140,12 @@ namespace SeldeNix
                 _status = "Structure validation started";
                 worker.ReportProgress(1);
                 // Structure is checked before data. HasValidData is only reached when
-                // bIsValidStructure comes back true.
-                ValideFileStructure(filePath, out bIsValidStructure); // Validating the file structure of the uploaded file
+                // isValidStructure comes back true.
+                ValideFileStructure(filePath, out isValidStructure); // Validating the file structure of the uploaded file
                 WriteLog("Structure validation completed successfully");
                 _status = "Structure validation completed successfully";
                 worker.ReportProgress(1);
-                if (bIsValidStructure) //If the file structure is completely valid.
+                if (isValidStructure) //If the file structure is completely valid.
                 {
                     // HasValidData runs before the two flags are read, so any value it sets during
                     // validation is seen by this test and by the branches below.
@@ -206,10 +203,7 @@ namespace SeldeNix
         {
             // The title shows the file version of the running executable, read from its version
             // resource.
-            Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
-            System.Diagnostics.FileVersionInfo finfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(thisExe.Location);
-            string version = finfo.FileVersion;
-            this.Text = "FENNORIX Bulk Import - Version " + version;
+            Text = "FENNORIX Bulk Import - Version " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
         }
         #endregion
         /// <summary>
@@ -248,18 +242,18 @@ namespace SeldeNix
                 set { m_SerialNo = value; }
             }
 
-            public bool Equals(Branch nonemployee)
+            public bool Equals(Branch other)
             {
-                if (Object.ReferenceEquals(nonemployee, null))
+                if (Object.ReferenceEquals(other, null))
                 {
                     return false;
                 }
 
-                if (Object.ReferenceEquals(this, nonemployee))
+                if (Object.ReferenceEquals(this, other))
                 {
                     return false;
                 }
-                return Name.Equals(nonemployee.Name) && Pan.Equals(nonemployee.Pan) && BranchCode.Equals(nonemployee.BranchCode) && FormID.Equals(nonemployee.FormID) && SerialNo.Equals(nonemployee.SerialNo);
+                return Name.Equals(other.Name) && Pan.Equals(other.Pan) && BranchCode.Equals(other.BranchCode) && FormID.Equals(other.FormID) && SerialNo.Equals(other.SerialNo);
             }
 
             /// <summary>
