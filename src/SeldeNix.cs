@@ -9,9 +9,7 @@ using System.Windows.Forms;
 using Jalsano.Framework;
 using Jalsano.TDS.BusinessObjects.Company;
 using Jalsano.TDS.BusinessObjects.Users;
-using System.Data.OleDb;
 using SeldeNix.Properties;
-using OleDbType = System.Data.OleDb.OleDbType;
 using Jalsano.TDS.BusinessObjects;
 
 #endregion
