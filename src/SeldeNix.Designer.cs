@@ -19,7 +19,7 @@ namespace SeldeNix
             this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
             this.lblMonth = new System.Windows.Forms.Label();
             this.cmbMonth = new System.Windows.Forms.ComboBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.lblFinYear = new System.Windows.Forms.Label();
             this.cmbFinYear = new System.Windows.Forms.ComboBox();
             this.lblUploadFile = new System.Windows.Forms.Label();
             this.txtPath = new System.Windows.Forms.TextBox();
@@ -61,12 +61,12 @@ namespace SeldeNix
             this.cmbMonth.Size = new System.Drawing.Size(120, 21);
             this.cmbMonth.TabIndex = 0;
             // 
-            // label2
+            // lblFinYear
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(20, 53);
-            this.label2.Name = "label2";
-            this.label2.Text = "Financial Year";
+            this.lblFinYear.AutoSize = true;
+            this.lblFinYear.Location = new System.Drawing.Point(20, 53);
+            this.lblFinYear.Name = "lblFinYear";
+            this.lblFinYear.Text = "Financial Year";
             // 
             // cmbFinYear
             // 
@@ -209,7 +209,7 @@ namespace SeldeNix
             this.ClientSize = new System.Drawing.Size(455, 310);
             this.Controls.Add(this.lblMonth);
             this.Controls.Add(this.cmbMonth);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.lblFinYear);
             this.Controls.Add(this.cmbFinYear);
             this.Controls.Add(this.lblUploadFile);
             this.Controls.Add(this.txtPath);

@@ -35,7 +35,7 @@ namespace SeldeNix
         private Label lblStatus;
         private Label lblUploadFile;
         private Label lblMonth;
-        private Label label2;
+        private Label lblFinYear;
         private ComboBox cmbFinYear;
         private Button btnUpload;
         private TextBox txtPath;
