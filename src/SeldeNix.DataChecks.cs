@@ -135,7 +135,7 @@ namespace SeldeNix
                 var deductorCodes = bulkImp.BranchDeductorList(branchCodes.StartsWith(",") ? branchCodes.Remove(0, 1) : branchCodes, (short) _quarter);
                 var missingDeductorCode = (from branch in lineBranches
                                            join code in deductorCodes on branch.BranchCode
-                                               equals code.ToString()
+                                               equals code
                                            group branch by new
                                                            {
                                                                branch.BranchCode
