@@ -225,6 +225,15 @@ namespace SeldeNix
             return message;
         }
 
+        /// <summary>
+        /// The PAN as DEDUCTEE stores it: PANNOTAVBL, PANAPPLIED and a PAN that passes ValidatePAN
+        /// stay as they are; any other becomes PANINVALID.
+        /// </summary>
+        private string StoredPan(string pan)
+        {
+            return pan == "PANNOTAVBL" || pan == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(pan)) ? pan : "PANINVALID";
+        }
+
         private string ValidatePAN1(string pan, string nonded)
         {
             string message = string.Empty;

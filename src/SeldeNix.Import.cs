@@ -79,7 +79,7 @@ namespace SeldeNix
                                 select new Branch
                                 {
                                     Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                    Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                    Pan = StoredPan(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper()),
                                     BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim()
                                 };
                 // Distinct, Except and Intersect on Branch rely on Branch's own equality; if it
@@ -126,7 +126,7 @@ namespace SeldeNix
                                          BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim(),
                                          ReferenceNo = string.Empty,
                                          Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                         Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                         Pan = StoredPan(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper()),
                                          Address1 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
                                          Address2 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
                                          Address3 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
@@ -248,7 +248,7 @@ namespace SeldeNix
                                          BranchCode = str.Split(seperator, StringSplitOptions.None)[0].Trim(),
                                          ReferenceNo = string.Empty,
                                          Name = str.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                         Pan = str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                         Pan = StoredPan(str.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper()),
                                          Address1 = str.Split(seperator, StringSplitOptions.None)[5].Trim(),
                                          Address2 = str.Split(seperator, StringSplitOptions.None)[6].Trim(),
                                          Address3 = str.Split(seperator, StringSplitOptions.None)[7].Trim(),
@@ -415,7 +415,7 @@ namespace SeldeNix
                                       join deducteId in deducteeIdTable.AsEnumerable() on new
                                       {
                                           Name = all.Split(seperator, StringSplitOptions.None)[2].Trim().ToUpper(),
-                                          Pan = all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANNOTAVBL" || all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() == "PANAPPLIED" || string.IsNullOrEmpty(ValidatePAN(all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper())) ? all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper() : "PANINVALID",
+                                          Pan = StoredPan(all.Split(seperator, StringSplitOptions.None)[3].Trim().ToUpper()),
                                           BranchCode = all.Split(seperator, StringSplitOptions.None)[0].Trim().ToUpper()
                                       } equals new { Name = deducteId.Field<string>("NAME").Trim().ToUpper(), Pan = deducteId.Field<string>("PAN").Trim().ToUpper(), BranchCode = deducteId.Field<string>("BRANCHCODE").ToUpper() }
                                       let amount = dedSrno.FormID == 2 ? Common.ConvertToDouble(all.Split(seperator, StringSplitOptions.None)[12]) / 100 : 0
